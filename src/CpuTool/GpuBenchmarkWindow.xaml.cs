@@ -638,12 +638,12 @@ namespace CpuTool
             (int width, int height) = ParseResolution(
                 benchmarkResolution);
 
-            // Any mode string other than exactly "Extreme" maps to VeryHighNvFurMark, including
-            // null or a differently cased "extreme".
+            // Any mode string other than exactly "Extreme" maps to High, including null or a
+            // differently cased "extreme".
             var level =
                 benchmarkMode == "Extreme"
                     ? GpuStressLevel.Extreme
-                    : GpuStressLevel.VeryHighNvFurMark;
+                    : GpuStressLevel.High;
 
             try
             {

@@ -56,8 +56,8 @@ namespace CpuTool
             // graphics requirement message.
             try
             {
-                // The temperature providers return empty maps and no logger is passed, so the
-                // stress window gets no sensor data from here.
+                // The sensor providers return empty maps, so the stress window gets no sensor
+                // data from here.
                 GpuStressWindow gpuStressWindow = new GpuStressWindow(
                     renderWidth,
                     renderHeight,
@@ -65,13 +65,11 @@ namespace CpuTool
                     fullscreen,
                     durationSeconds,
 
-                    currentTemperatures: () =>
+                    gpuSensorProvider: () =>
                         new Dictionary<string, double>(),
 
-                    maxTemperatures: () =>
-                        new Dictionary<string, double>(),
-
-                    logger: null
+                    cpuSensorProvider: () =>
+                        new Dictionary<string, double>()
                 );
 
                 gpuStressWindow.Owner = this;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using CpuTool.Core.Services;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading;

@@ -344,7 +344,7 @@ namespace CpuTool.Tools.GpuStress
             // later through TestFinished and a dispatcher call.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                localRunner?.Stop(restoreGpu: true);
+                localRunner?.Stop(cancelledByUser: true);
             });
         }
 
@@ -454,7 +454,7 @@ namespace CpuTool.Tools.GpuStress
 
                 if (runner.IsRunning)
                 {
-                    runner.Stop(restoreGpu: true);
+                    runner.Stop(cancelledByUser: true);
                 }
 
                 runner.Dispose();

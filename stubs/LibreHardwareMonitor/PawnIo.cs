@@ -1,0 +1,54 @@
+// Stand-in for the PawnIO part of the LibreHardwareMonitorLib package, which no registry here
+// serves. PawnIO is a Windows kernel driver with signed modules; it is not here, so IsInstalled is
+// false, no module loads, and every read reports failure (false, or an exception where the read
+// returns the value itself). Only the members this project calls are held.
+namespace LibreHardwareMonitor.PawnIo;
+
+public static class PawnIo
+{
+    /// <summary>Whether the PawnIO driver is installed on this machine.</summary>
+    public static bool IsInstalled => false;
+}
+
+/// <summary>A PawnIO module; it loads only when the driver is installed.</summary>
+public abstract class PawnIoModule
+{
+    public bool IsLoaded { get; } = PawnIo.IsInstalled;
+
+    protected InvalidOperationException NotLoaded() =>
+        new($"The PawnIO module {GetType().Name} is not loaded.");
+
+    public bool ReadMsr(uint index, ref uint eax, ref uint edx) => false;
+
+    public void Close()
+    {
+    }
+}
+
+/// <summary>The AMD Family 0Fh module: MSRs and the thermtrip register.</summary>
+public sealed class AmdFamily0F : PawnIoModule
+{
+    public uint GetThermtrip(int cpuIndex, uint coreIndex) => throw NotLoaded();
+}
+
+/// <summary>The AMD Family 10h–16h module: MSRs, miscellaneous-control PCI registers, SMU.</summary>
+public sealed class AmdFamily10 : PawnIoModule
+{
+    public uint ReadMiscCtl(int cpuIndex, uint register) => throw NotLoaded();
+
+    public uint ReadSmu(uint address) => throw NotLoaded();
+
+    public void MeasureTscMultiplier(out long ctrPerTick, out long cofVid) => throw NotLoaded();
+}
+
+/// <summary>The AMD Family 17h+ module: MSRs and the SMN address space.</summary>
+public sealed class AmdFamily17 : PawnIoModule
+{
+    public uint ReadSmn(uint address) => throw NotLoaded();
+}
+
+/// <summary>The NVIDIA GPU module: the thermal channels of a GPU at a PCI address.</summary>
+public sealed class Nvidia : PawnIoModule
+{
+    public bool TryReadThermalChannels(uint bus, uint device, uint function, float?[] channels) => false;
+}
