@@ -17,6 +17,16 @@ internal static class TestProfile
         Environment.SetEnvironmentVariable("LOCALAPPDATA", root);
     }
 
-    public static string LocalAppData =>
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    /// <summary>The file of that name that a store wrote somewhere under the profile.</summary>
+    public static string FindFile(string fileName) =>
+        Directory.GetFiles(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            fileName,
+            SearchOption.AllDirectories).Single();
+}
+
+/// <summary>Tests that read or write files of the shared temporary profile run one at a time.</summary>
+[CollectionDefinition("Profile", DisableParallelization = true)]
+public sealed class ProfileCollection
+{
 }
