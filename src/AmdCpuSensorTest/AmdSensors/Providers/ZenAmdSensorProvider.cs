@@ -771,7 +771,7 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
                model <= 0x1F;
     }
 
-    private static float? DecodeZenClockMHz(ulong hwPstate, int family, int model)
+    internal static float? DecodeZenClockMHz(ulong hwPstate, int family, int model)
     {
         switch (family)
         {
