@@ -1026,6 +1026,128 @@ namespace CpuTool.Overclock.OC
    }
   }
 
+  /// <summary>
+  /// Writes the request through TrySetVfCurveFrequencyTargets, sending only the points whose clock
+  /// differs from the current curve, each with its current clock as the expected value. The curve
+  /// is then read back, and each point counts as applied when it is within 2 MHz of its target.
+  /// Clocks are effective ones, base plus offset, as the editor shows them.
+  /// </summary>
+  public bool TryApplyVfCurveRequest(
+   NvApiVfCurveApplyRequest request,
+   out NvApiVfApplyResult result,
+   out string failureReason)
+  {
+   result = new NvApiVfApplyResult();
+
+   if (!request.TryValidate(
+     out failureReason))
+   {
+    return false;
+   }
+
+   static int EffectiveMHz(NvApiVfPoint point) =>
+    point.FrequencyMHz + point.FrequencyOffsetMHz;
+
+   try
+   {
+    if (!TryGetVfCurve(
+      out NvApiVfPoint[] current,
+      out failureReason))
+    {
+     return false;
+    }
+
+    var locks =
+     request.Locks
+      .OrderBy(entry => entry.Key)
+      .ToArray();
+
+    var missing =
+     locks
+      .Where(entry => entry.Key >= current.Length)
+      .Select(entry => entry.Key)
+      .ToArray();
+
+    if (missing.Length > 0)
+    {
+     result.MissingRawIndices =
+      string.Join(",", missing);
+
+     failureReason =
+      "The driver curve does not hold every requested V/F point.";
+
+     return false;
+    }
+
+    var changed =
+     locks
+      .Where(entry =>
+       EffectiveMHz(entry.Value.Target) !=
+       EffectiveMHz(current[entry.Key]))
+      .ToArray();
+
+    bool written =
+     changed.Length == 0 ||
+     TrySetVfCurveFrequencyTargets(
+      changed.Select(entry => (uint)entry.Key).ToArray(),
+      changed.Select(entry => EffectiveMHz(current[entry.Key])).ToArray(),
+      changed.Select(entry => EffectiveMHz(entry.Value.Target)).ToArray(),
+      out failureReason);
+
+    // A failed read-back leaves every point without a status, so none counts as refused.
+    bool readBack =
+     TryGetVfCurve(
+      out NvApiVfPoint[] after,
+      out string readError);
+
+    foreach (var entry in locks)
+    {
+     bool sawStatus =
+      readBack &&
+      entry.Key < after.Length;
+
+     result.Entries.Add(
+      new NvApiVfApplyEntry(
+       sawStatus &&
+       Math.Abs(
+        EffectiveMHz(after[entry.Key]) -
+        EffectiveMHz(entry.Value.Target)) <= 2,
+       sawStatus));
+    }
+
+    if (!written)
+    {
+     return false;
+    }
+
+    if (!readBack)
+    {
+     failureReason =
+      "The V/F curve could not be read back: " + readError;
+
+     return false;
+    }
+
+    int notApplied =
+     result.Entries.Count(entry => !entry.Applied);
+
+    if (notApplied > 0)
+    {
+     failureReason =
+      $"{notApplied} V/F points did not reach their targets.";
+
+     return false;
+    }
+
+    return true;
+   }
+   catch (Exception ex)
+   {
+    failureReason = ex.Message;
+    return false;
+   }
+  }
+
   public NvApiVfPoint[] LastVfCurve { get; private set; } = [];
 
   public bool TryGetVfCurve(

@@ -100,6 +100,23 @@ public struct NvApiVfPoint {
   /// the native boundary.
   /// </summary>
   public uint IsActive;
+
+  // The kHz and microvolt forms below are views of the fields above, not fields of their own, so
+  // the 16-byte layout stays as it is.
+  public int VoltageMicrovolts {
+    readonly get => VoltageMillivolts * 1000;
+    set => VoltageMillivolts = value / 1000;
+  }
+
+  public uint FrequencyKHz {
+    readonly get => (uint)(FrequencyMHz * 1000);
+    set => FrequencyMHz = (int)(value / 1000);
+  }
+
+  public int FrequencyOffsetKHz {
+    readonly get => FrequencyOffsetMHz * 1000;
+    set => FrequencyOffsetMHz = value / 1000;
+  }
 }
 
 internal enum NvidiaArchitecture {
