@@ -819,15 +819,6 @@ namespace CpuTool
                 "HDTeX",
                 "vf-ui-state.json");
 
-#pragma warning disable CS8618
-        private class SavedVfUiState
-        {
-            public string Gpu { get; set; }
-            public int[] Voltages { get; set; }
-            public int[] Frequencies { get; set; }
-        }
-#pragma warning restore CS8618
-
         private void ClearSavedVfUiState()
         {
             try

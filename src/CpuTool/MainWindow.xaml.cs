@@ -49,7 +49,7 @@ namespace CpuTool
         private CancellationTokenSource? cpuStressDurationCts;
         private bool cpuStressIsExtreme;
 
-        private OverclockGpuVendor _activeOverclockGpuVendor = OverclockGpuVendor.Unsupported;
+        private OverclockGpuVendor _activeOverclockGpuVendor = OverclockGpuVendor.None;
         private bool _overclockControlsLocked;
         private bool _isUpdatingOverclockControls;
 
@@ -229,16 +229,6 @@ namespace CpuTool
 
         private int currentThemeSkinIndex;
         private bool isLoadingSettings;
-
-        /// <summary>
-        /// The explicit values 0 and 1 let the mode be stored and restored as an integer.
-        /// Renumbering them would change how saved values are read back.
-        /// </summary>
-        private enum FanControlMode
-        {
-            Manual = 0,
-            FanCurve = 1
-        }
 
         private FanControlMode _fanControlMode = FanControlMode.Manual;
         private bool _updatingFanControlMode;
