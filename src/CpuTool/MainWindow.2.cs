@@ -212,6 +212,7 @@ namespace CpuTool
             if (activeSidePanel == SidePanelMode.Overclock)
             {
                 InitializeOverclockEngine();
+                CheckAndHandleExternalOverclockConflict();
             }
 
             if (!CheckAndHandleInterruptedOverclockSession())

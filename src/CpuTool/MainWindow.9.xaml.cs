@@ -711,7 +711,7 @@ namespace CpuTool
                     {
                         // The current driver state becomes the new baseline only when V/F mode is
                         // not being preserved.
-                        _nvidiaGpuControl.AcceptCurrentSettingsAsHdtexState();
+                        _nvidiaGpuControl.AcceptCurrentSettingsAsFenrovioState();
                     }
                     _vfCoreEdited = false;
                     _vfVoltageEdited = false;
@@ -750,6 +750,7 @@ namespace CpuTool
                     {
                         _amdGpuControl.TrySetPowerLimit(powerLimitPercent, out _);
                     }
+                    SaveAmdClockProfile();
                     break;
 
                 default:
