@@ -697,7 +697,6 @@ namespace CpuTool
                     // Example: 1850 MHz is sent as 1,850,000 kHz.
                     var targetPoint = new NvApiVfPoint
                     {
-                        RawIndex = rawIndex,
                         VoltageMicrovolts = basePoint.VoltageMicrovolts,
                         FrequencyKHz = (uint)(targetValue * 1000),
                         FrequencyMHz = targetValue,
@@ -732,6 +731,9 @@ namespace CpuTool
                     _vfLastApplyTimedOut = true;
                     _vfLastApplyFailureReason = "V/F apply timeout [NvAPI_SetVfCurve]";
                 }
+
+                if (ok)
+                    SaveVfUiState();
 
                 // The state switch below reads _vfLastStateKind after this refresh. If nothing
                 // updates it, it is still UnknownError and the "unclear" branch is shown.
@@ -793,6 +795,27 @@ namespace CpuTool
             };
 
             editor.ShowDialog();
+        }
+
+        private NvApiVfApplyResult _vfLastApplyResult = new NvApiVfApplyResult();
+        private bool _vfLastApplyTimedOut;
+        private NvApiVfState _vfLastStateKind = NvApiVfState.UnknownError;
+        private string _vfLastApplyFailureReason = string.Empty;
+
+        /// <summary>
+        /// Reads whether the driver curve now differs from stock into _vfLastStateKind, then sets
+        /// the V/F marker from the saved curve targets. After a timeout the apply may still be
+        /// running in the driver, so nothing is read and the state stays UnknownError.
+        /// </summary>
+        private void RefreshNvidiaVfDisplayState()
+        {
+            if (_vfLastApplyTimedOut || _nvidiaGpuControl == null)
+                return;
+
+            if (_nvidiaGpuControl.TryIsVfCurveModified(out bool modified, out _))
+                _vfLastStateKind = modified ? NvApiVfState.Locked : NvApiVfState.Stock;
+
+            RestoreVfUiState();
         }
 
         private void VoltageSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
