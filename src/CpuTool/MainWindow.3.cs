@@ -321,6 +321,40 @@ public partial class MainWindow: Window
         UpdateFanControlModeVisuals();
     }
 
+    /// <summary>
+    /// Puts the GPU fans into the mode the window holds: Auto hands them back to the driver, Manual
+    /// applies the slider speed, and Curve applies the speed for the current temperature.
+    /// </summary>
+    private void RestoreSavedFanControlMode()
+    {
+        switch (_fanControlMode)
+        {
+            case FanControlMode.Manual:
+                ApplyManualFanSpeed();
+                break;
+
+            case FanControlMode.Curve:
+                _lastAppliedFanCurveSpeed = -1;
+                UpdateFanCurveControl();
+                break;
+
+            default:
+                if (_activeOverclockGpuVendor == OverclockGpuVendor.Nvidia &&
+                    _nvidiaGpuControl != null &&
+                    (_nvidiaGpuControl.FanCount > 0 || _nvidiaGpuControl.TryGetFanCount(out _, out _)))
+                {
+                    _nvidiaGpuControl.TryRestoreAllFansAuto(out _);
+                }
+                else if (_activeOverclockGpuVendor == OverclockGpuVendor.Amd &&
+                         _amdGpuControl != null &&
+                         _amdGpuControl.SupportsFanTuning)
+                {
+                    _amdGpuControl.TryRestoreDefaultFanControl(out _);
+                }
+                break;
+        }
+    }
+
     private void RenderFanCurveTemperatureAxis()
     {
         if (FanCurveCanvas.ActualWidth <= 0 ||
