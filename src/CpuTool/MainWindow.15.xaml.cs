@@ -105,7 +105,7 @@ namespace CpuTool
         /// dropped before ranking, so an implausible value with the top score cannot win. A null
         /// validator accepts every reading.
         /// </summary>
-        internal static double? FindBestValidSensorValue(IEnumerable<ISensor> source, SensorType sensorType, Func<string, int> scoreSelector, Func<double, bool>? valueValidator = null)
+        internal static double? MaxSensorValue(IEnumerable<ISensor> source, SensorType sensorType, Func<string, int> scoreSelector, Func<double, bool>? valueValidator = null)
         {
             return source
                 .Where(sensor => sensor.SensorType == sensorType && sensor.Value.HasValue)
