@@ -377,6 +377,17 @@ namespace CpuTool
         }
 
         /// <summary>
+        /// The colour of a skin brush as XAML text (#AARRGGBB), for templates that are parsed from
+        /// strings. A brush that is not a single colour gives transparent.
+        /// </summary>
+        private string HdtColorHex(string key)
+        {
+            return HdtBrush(key, Brushes.Transparent) is SolidColorBrush solid
+                ? solid.Color.ToString()
+                : Colors.Transparent.ToString();
+        }
+
+        /// <summary>
         /// These properties are evaluated on every access. Each call looks up the resource again
         /// and allocates a new fallback brush.
         /// </summary>
