@@ -137,6 +137,17 @@ namespace CpuTool
             // apart for sensors that share a name on different hardware.
             AddSensor(otherSensorsSection, fullName, valueText, $"{UpdateMaxValue(fullName, sensor.Value.Value):0.###}", InfoBrush);
         }
+        /// <summary>
+        /// Keeps the window inside the screen's work area (the screen less the taskbar) and starts
+        /// it centred there; on a short screen the side buttons then shrink with the window.
+        /// </summary>
+        private void AdjustWindowToScreen()
+        {
+            Rect workArea = SystemParameters.WorkArea;
+            MaxWidth = workArea.Width;
+            MaxHeight = workArea.Height;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        }
         private void AdjustSideButtonsToWindowHeight()
         {
             // Scale shrinks the buttons only once the window is under 950 px tall and never
