@@ -6,12 +6,23 @@ namespace AmdCpuSensorTest.AmdSensors.LowLevel;
 /// </summary>
 public sealed class ZenSmnRegisterMap
 {
+    private const uint ThmTconCurTmp = 0x00059800;
+    private const uint Zen2CcdTemperatureBase = 0x00059954;
+    private const uint Zen4CcdTemperatureBase = 0x00059B08;
+
     /// <summary>
-    /// Known maps by family and model range. This repository gives no SMN address for the Tctl or
-    /// CCD temperature registers, so none is listed yet and every lookup misses; the Zen provider
-    /// then reads its temperatures through its other backends.
+    /// Known maps by family and model range. Tctl is THM_TCON_CUR_TMP on every Zen part; the CCD
+    /// registers follow one another, 4 bytes apart, from a base that Zen 4 moved. Zen 1 has none,
+    /// and a CCD that is not fitted reads without its valid bit.
     /// </summary>
-    private static readonly ZenSmnRegisterMap[] KnownMaps = Array.Empty<ZenSmnRegisterMap>();
+    private static readonly ZenSmnRegisterMap[] KnownMaps =
+    {
+        new() { Family = 0x17, FirstModel = 0x00, LastModel = 0x2F, TctlRegister = ThmTconCurTmp },
+        new() { Family = 0x17, FirstModel = 0x30, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
+        new() { Family = 0x19, FirstModel = 0x60, LastModel = 0x7F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
+        new() { Family = 0x19, FirstModel = 0x00, LastModel = 0x5F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
+        new() { Family = 0x1A, FirstModel = 0x00, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
+    };
 
     public int Family { get; init; }
     public int FirstModel { get; init; }
@@ -26,6 +37,9 @@ public sealed class ZenSmnRegisterMap
     /// </summary>
     public bool CcdRequiresValidBit { get; init; } = true;
     public uint CcdValidMask { get; init; } = 0x800;
+
+    private static uint[] CcdRegisters(uint first) =>
+        Enumerable.Range(0, 8).Select(ccd => first + (uint)ccd * 4).ToArray();
 
     public static bool TryGet(int family, int model, out ZenSmnRegisterMap? map)
     {
