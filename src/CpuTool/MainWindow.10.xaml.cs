@@ -17,7 +17,6 @@ using WpfPanel = System.Windows.Controls.Panel;
 using WpfMessageBox = System.Windows.MessageBox;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using D3DCommon = Vortice.Direct3D.ShaderBytecode;
 using Vortice.D3DCompiler;
 using Vortice.Mathematics;
 using System.Net.NetworkInformation;
@@ -25,7 +24,6 @@ using System.Management;
 using CpuTool.Overclock.OC.Nvidia;
 using CpuTool.Overclock.OC.Amd;
 using CpuTool.Overclock.Safety;
-using TimerOverrideResolution;
 
 namespace CpuTool
 {

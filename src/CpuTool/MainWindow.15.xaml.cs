@@ -1,4 +1,3 @@
-using CpuTool.Properties;
 using LibreHardwareMonitor.Hardware;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using static CpuTool.NativeStructs;
 
 namespace CpuTool
 {

@@ -1,5 +1,4 @@
 using CpuTool.Overclock.Safety;
-using CpuTool.Native;
 using LibreHardwareMonitor.Hardware;
 using System.Windows;
 using System;

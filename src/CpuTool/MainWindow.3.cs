@@ -1,10 +1,6 @@
 using System.Security.Principal;
-using CpuTool.CpuMonitoring;
-using CpuTool.GpuMonitoring;
-using CpuTool.Hardware;
 using CpuTool.Overclock.FanControl;
 using CpuTool.Overclock.OC;
-using CpuTool.Overclock.Profiles;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

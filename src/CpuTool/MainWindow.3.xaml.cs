@@ -1,4 +1,3 @@
-using HDTeX.Widgets;
 using LibreHardwareMonitor.Hardware;
 using Microsoft.Win32;
 using System;

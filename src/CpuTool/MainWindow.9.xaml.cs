@@ -29,11 +29,9 @@ using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
 using MouseButton = System.Windows.Input.MouseButton;
 using TextBox = System.Windows.Controls.TextBox;
-using CpuTool.Monitoring.Service;
 using CpuTool.Overclock.Safety;
 using CpuTool.Overclock.OC;
 using CpuTool.Overclock.OC.Nvidia;
-using CpuTool.Settings;
 
 namespace CpuTool
 {

@@ -20,7 +20,7 @@ using LibreHardwareMonitor.Hardware;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Direct3D;
-using static Vortice.D3DCompiler.D3DCompiler;
+using static Vortice.D3DCompiler.Compiler;
 using System.Numerics;
 
 namespace CpuTool
