@@ -255,7 +255,7 @@ public partial class MainWindow : Window, IComponentConnector
 
 	private async void CpuStressButton_Click(object sender, RoutedEventArgs e)
 	{
-		ThemedMessageDialog themedMessageDialog = new ThemedMessageDialog("CPU Stress Test Warning", "This stress test will place a sustained high load on your CPU.\n\nMake sure your cooling system is working properly before continuing.", "START", twoButtons: true)
+		ThemedMessageDialog themedMessageDialog = new ThemedMessageDialog("CPU Stress Test Warning", "This stress test will place a sustained high load on your CPU.\n\nMake sure your cooling system is working properly before continuing.", "START", showCancelButton: true)
 		{
 			Owner = this
 		};
@@ -295,9 +295,9 @@ public partial class MainWindow : Window, IComponentConnector
 			cpuStressEngine.Stop();
 			stressTimer.Stop();
 			stressStopwatch.Stop();
-			// Here the standard run passes StressFinished false, while the extreme handler passes
+			// Here the standard run passes isExtreme false, while the extreme handler passes
 			// true at the same point.
-			new CpuStressResultDialog(reachedTjMax: false, StressFinished: false, stressStopwatch.Elapsed)
+			new CpuStressResultDialog(cancelledByUser: false, isExtreme: false, stressStopwatch.Elapsed)
 			{
 				Owner = this
 			}.ShowDialog();
@@ -306,7 +306,7 @@ public partial class MainWindow : Window, IComponentConnector
 
 	private async void CpuExtremeStressButton_Click(object sender, RoutedEventArgs e)
 	{
-		ThemedMessageDialog themedMessageDialog = new ThemedMessageDialog("CPU Extreme Stress Test Warning", "This stress test will place a sustained high load on your CPU.\n\nMake sure your cooling system is working properly before continuing.", "START", twoButtons: true)
+		ThemedMessageDialog themedMessageDialog = new ThemedMessageDialog("CPU Extreme Stress Test Warning", "This stress test will place a sustained high load on your CPU.\n\nMake sure your cooling system is working properly before continuing.", "START", showCancelButton: true)
 		{
 			Owner = this
 		};
@@ -338,7 +338,7 @@ public partial class MainWindow : Window, IComponentConnector
 			cpuStressEngine.Stop();
 			stressTimer.Stop();
 			stressStopwatch.Stop();
-			new CpuStressResultDialog(reachedTjMax: false, StressFinished: true, stressStopwatch.Elapsed)
+			new CpuStressResultDialog(cancelledByUser: false, isExtreme: true, stressStopwatch.Elapsed)
 			{
 				Owner = this
 			}.ShowDialog();
@@ -494,7 +494,7 @@ public partial class MainWindow : Window, IComponentConnector
 			double? num = ReadBoardFanTemperature(key);
 			if (num.HasValue)
 			{
-				result.Add(new BoardFanTemperatureSource(key, label, num.Value));
+				result.Add(new BoardFanTemperatureSource { Key = key, Label = label, ReadValue = () => ReadBoardFanTemperature(key) });
 			}
 		}
 		addIfAvailable("CPU", "CPU");

@@ -873,7 +873,7 @@ public partial class MainWindow: Window
 
         if (infoValues.TryGetValue("Processor", out var cpuInfo))
         {
-            var value = cpuInfo.ValueTextBlock.Text;
+            var value = cpuInfo.valueText.Text;
 
             if (!string.IsNullOrWhiteSpace(value))
                 cpuName = value;

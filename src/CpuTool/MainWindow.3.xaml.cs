@@ -193,7 +193,7 @@ namespace CpuTool
             string first,
             string second,
             string third,
-            bool vertical)
+            bool vertical = false)
         {
             LinearGradientBrush brush = new LinearGradientBrush
             {
@@ -351,7 +351,7 @@ namespace CpuTool
         }
 
         // Prefer the skin-defined XAML resources over the old hardcoded colors.
-        private Brush HdtBrush(string key, Brush fallback)
+        private Brush HdtBrush(string key, Brush fallback = null!)
         {
             // Looks in the window's resources first, then in the application's, then falls back to
             // the supplied default. Any lookup failure also ends in the fallback.
@@ -697,16 +697,16 @@ namespace CpuTool
             void Add(string key, string label, Func<double?> read)
             {
                 // Pinned sensors are kept as stable presets even when they read nothing on this machine.
-                result.Add(new TrayTemperatureSource(key, label, read));
+                result.Add(new TrayTemperatureSource { Key = key, Label = label, ReadValue = read });
                 usedKeys.Add(key);
             }
 
             // The pinned sources return null while the cached field is negative. A negative value
             // appears to mean "no reading yet", and null shows up in the tray as no value.
-            Add("cpu:temperature", "CPU Temperature", () => cpuTemp >= 0 ? cpuTemp : null);
+            Add("cpu:temperature", "CPU Temperature", () => packageTemp >= 0 ? packageTemp : null);
             Add("gpu:core", "GPU Core Temperature", () => gpuCoreTempValue >= 0 ? gpuCoreTempValue : null);
-            Add("gpu:memory", "GPU Memory Temperature", () => gpuMemoryTempValue >= 0 ? gpuMemoryTempValue : null);
-            Add("gpu:hotspot", "GPU Hot Spot", () => gpuHotSpotValue >= 0 ? gpuHotSpotValue : null);
+            Add("gpu:memory", "GPU Memory Temperature", () => gpuMemTempValue >= 0 ? gpuMemTempValue : null);
+            Add("gpu:hotspot", "GPU Hot Spot", () => gpuHotSpotTempValue >= 0 ? gpuHotSpotTempValue : null);
 
             // With no computer, only the four pinned sources come back. They have no TrayLabel,
             // because labels are assigned only in the sorting pass further down.

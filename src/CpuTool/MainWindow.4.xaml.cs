@@ -185,15 +185,15 @@ public partial class MainWindow : Window
         else if (name.Contains("Power"))        unit = " W";
         else if (name.Contains("Clock"))        unit = " MHz";
 
-        refs.Max.Text = $"{gpuInfoMax[name]:0}{unit}";
-        refs.Max.Background = HdtMaxBoxBrush;
+        refs.maxText.Text = $"{gpuInfoMax[name]:0}{unit}";
+        refs.maxText.Background = HdtMaxBoxBrush;
 
         if (IsBlackNoirSkin)
-            refs.Max.Foreground = BlackNoirMaxBrush;
+            refs.maxText.Foreground = BlackNoirMaxBrush;
         else if (IsRainbowABCDSkin)
-            refs.Max.Foreground = RainbowMaxBrush;
+            refs.maxText.Foreground = RainbowMaxBrush;
         else if (IsYellowChameleonSkin)
-            refs.Max.Foreground = YellowChameleonMaxBrush;
+            refs.maxText.Foreground = YellowChameleonMaxBrush;
 
         return gpuInfoMax[name];
     }

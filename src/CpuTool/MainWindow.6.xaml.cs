@@ -132,12 +132,12 @@ namespace CpuTool
         private Stopwatch globalWatch = new Stopwatch();
         private readonly FullHardwareUpdateVisitor fullHardwareUpdateVisitor = new FullHardwareUpdateVisitor();
 
-        private Dictionary<string, (TextBlock value, TextBlock unit)> sensorValues =
+        private Dictionary<string, (TextBlock ValueText, TextBlock MaxText)> sensorValues =
             new Dictionary<string, (TextBlock, TextBlock)>();
 
         private Dictionary<string, TextBlock> sensorMaxValues = new Dictionary<string, TextBlock>();
 
-        private Dictionary<string, (TextBlock value, TextBlock unit)> infoValues =
+        private Dictionary<string, (TextBlock valueText, TextBlock maxText)> infoValues =
             new Dictionary<string, (TextBlock, TextBlock)>();
 
         private DateTime previousDiskTime = DateTime.Now;
@@ -266,7 +266,7 @@ namespace CpuTool
             trayIcon = new WinForms.NotifyIcon();
             trayIcon.Text = "HDTeX";
             // The tray icon reuses the icon embedded in the running executable.
-            trayIcon.Icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName);
+            trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName);
             trayIcon.Visible = false;
 
             WinForms.ContextMenuStrip menu = new WinForms.ContextMenuStrip();

@@ -518,7 +518,7 @@ namespace CpuTool
             VoltageInputTextBox.Text = ((int)Math.Round(VoltageSlider.Value)).ToString();
             PowerLimitInputTextBox.Text = ((int)Math.Round(PowerLimitSlider.Value)).ToString();
 
-            new ThemedMessageDialog("HDTeX - Overclock", "Initial settings have been restored.", "OK", showSettingsHint: false)
+            new ThemedMessageDialog("HDTeX - Overclock", "Initial settings have been restored.", "OK", showCancelButton: false)
             {
                 Owner = this
             }.ShowDialog();
@@ -776,7 +776,7 @@ namespace CpuTool
             // for an unfinished session.
             _overclockSessionState.GpuConfiguration = string.Empty;
             _overclockSessionState.Save();
-            new ThemedMessageDialog("HDTeX - Overclock", "Settings have been applied.", "OK", showSettingsHint: false)
+            new ThemedMessageDialog("HDTeX - Overclock", "Settings have been applied.", "OK", showCancelButton: false)
             {
                 Owner = this
             }.ShowDialog();
