@@ -192,11 +192,11 @@ public partial class MainWindow : Window, IComponentConnector
 
 	private void RunSelectedGpuBenchmark()
 	{
-		// Indices of the checked tests, in ascending order. For example, a selection of
-		// {true,false,true} gives [0,2].
+		// Scene numbers (1-6) of the checked tests, in ascending order. For example, a selection
+		// of {true,false,true} gives [1,3].
 		int[] array = (from i in Enumerable.Range(0, _gpuBenchmarkTestSelection.Length)
 			where _gpuBenchmarkTestSelection[i]
-			select i).ToArray();
+			select i + 1).ToArray();
 		if (array.Length == 0)
 		{
 			MessageBox.Show("Select at least one GPU test.", "GPU Benchmark", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -879,7 +879,7 @@ public partial class MainWindow: Window
                 cpuName = value;
         }
 
-        var result = CpuBenchmarkService.Run(this, cpuName, maxCpuClock, () => gpuCoreTempValue);
+        var result = CpuBenchmarkService.Run(this, cpuName, maxCpuClock, GetPackageTemperature);
 
         // A null result leaves the score display and list unchanged.
         if (result == null)
