@@ -860,6 +860,21 @@ namespace CpuTool
             }
         }
 
+        /// <summary>
+        /// Saves the two tray options where LoadStartupState reads them, as REG_DWORD 0/1.
+        /// </summary>
+        private void StartMinimized_Click(object sender, RoutedEventArgs e) =>
+            SaveTrayOption("StartMinimizedToTray", StartMinimizedMenuItem.IsChecked);
+
+        private void CloseToTray_Click(object sender, RoutedEventArgs e) =>
+            SaveTrayOption("ClosingMinimizesToTray", CloseToTrayMenuItem.IsChecked);
+
+        private static void SaveTrayOption(string name, bool on)
+        {
+            using (RegistryKey hdtex = Registry.CurrentUser.CreateSubKey(@"Software\HDTeX"))
+                hdtex.SetValue(name, on ? 1 : 0, RegistryValueKind.DWord);
+        }
+
         private void StartWithWindows_Click(object sender, RoutedEventArgs e)
         {
             try

@@ -687,6 +687,48 @@ namespace CpuTool
         }
 
         /// <summary>
+        /// Checked, it opens a new sensors log that the timer writes every second; unchecked, it
+        /// closes the log and stops the timer.
+        /// </summary>
+        private void SensorsLog_Click(object sender, RoutedEventArgs e)
+        {
+            sensorsLogWriter?.Dispose();
+            sensorsLogWriter = null;
+
+            if (((MenuItem)sender).IsChecked)
+            {
+                sensorsLogWriter = new StreamWriter(CreateLogFile("Sensors", "Sensors"));
+                StartLogging();
+            }
+
+            StopLoggingIfNeeded();
+        }
+
+        /// <summary>
+        /// The temperature, voltage and full logs each write one block to a new file.
+        /// </summary>
+        private void TemperatureLog_Click(object sender, RoutedEventArgs e)
+        {
+            using (temperatureLogWriter = new StreamWriter(CreateLogFile("Temperature", "Temperature")))
+                WriteTemperatureLog();
+            temperatureLogWriter = null;
+        }
+
+        private void VoltageLog_Click(object sender, RoutedEventArgs e)
+        {
+            using (voltageLogWriter = new StreamWriter(CreateLogFile("Voltage", "Voltage")))
+                WriteVoltageLog();
+            voltageLogWriter = null;
+        }
+
+        private void FullLog_Click(object sender, RoutedEventArgs e)
+        {
+            using (fullLogWriter = new StreamWriter(CreateLogFile("Full", "Full")))
+                WriteFullLog();
+            fullLogWriter = null;
+        }
+
+        /// <summary>
         /// Writes one timestamped block with every temperature reading. A closed writer makes this
         /// a no-op.
         /// </summary>
