@@ -252,6 +252,37 @@ public partial class MainWindow: Window
         }
     }
 
+    /// <summary>
+    /// Builds the curve editor once the canvas has a size: one draggable point and one value label
+    /// per curve entry (the point's Tag is its index), then the temperature axis. Every size change
+    /// lays them out again.
+    /// </summary>
+    private void FanCurveCanvas_SizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (!_fanCurveEditorInitialized)
+        {
+            for (var i = 0; i < _fanCurveTemperatures.Length; i++)
+            {
+                var ellipse = new Ellipse { Width = 10, Height = 10, StrokeThickness = 1, Tag = i, Cursor = Cursors.SizeNS };
+                ellipse.MouseLeftButtonDown += FanCurvePoint_MouseLeftButtonDown;
+                var valueLabel = new TextBlock { FontSize = 9, IsHitTestVisible = false };
+                valueLabel.SetResourceReference(TextBlock.ForegroundProperty, "HdtMutedTextBrush");
+
+                _fanCurvePointElements.Add(ellipse);
+                _fanCurveValueLabels.Add(valueLabel);
+                FanCurveCanvas.Children.Add(ellipse);
+                FanCurveCanvas.Children.Add(valueLabel);
+            }
+
+            InitializeFanCurveTemperatureAxis();
+            _fanCurveEditorInitialized = true;
+            UpdateFanControlModeVisuals();
+        }
+
+        RenderFanCurveEditor();
+        RenderFanCurveTemperatureAxis();
+    }
+
     private void LoadSavedFanControlStateToUi()
     {
         var safeManualSpeed = Math.Clamp(_fanControlState.ManualSpeedPercent, 0, 100);
