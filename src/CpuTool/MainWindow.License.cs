@@ -13,28 +13,6 @@ namespace CpuTool
         /// </summary>
         private void ShowLicenseWindow(string title, string text)
         {
-            Window win = new()
-            {
-                Title = title,
-                Width = 620,
-                Height = 640,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                AllowsTransparency = true,
-                Background = Brushes.Transparent,
-                Owner = this
-            };
-
-            Border border = new()
-            {
-                CornerRadius = new CornerRadius(10),
-                BorderThickness = new Thickness(1),
-                Padding = new Thickness(20)
-            };
-            border.SetResourceReference(Border.BackgroundProperty, "HdtPanelBrush");
-            border.SetResourceReference(Border.BorderBrushProperty, "HdtSoftBorderBrush");
-
             Grid grid = new()
             {
                 RowDefinitions =
@@ -66,6 +44,45 @@ namespace CpuTool
             content.SetResourceReference(TextBlock.ForegroundProperty, "HdtTextBrush");
             scroll.Content = content;
 
+            grid.Children.Add(heading);
+            grid.Children.Add(scroll);
+            ShowThemedDialog(title, 620, 640, grid);
+        }
+
+        /// <summary>
+        /// The credits dialog's frame around the given content: a borderless, owner-centred
+        /// window with the themed border and a CLOSE button added last (in a grid, in its last
+        /// row). A NaN height sizes the window to its content. Escape closes it too; ShowDialog
+        /// blocks until it is closed.
+        /// </summary>
+        private void ShowThemedDialog(string title, double width, double height, Panel content)
+        {
+            Window win = new()
+            {
+                Title = title,
+                Width = width,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                WindowStyle = WindowStyle.None,
+                ResizeMode = ResizeMode.NoResize,
+                AllowsTransparency = true,
+                Background = Brushes.Transparent,
+                Owner = this
+            };
+
+            if (double.IsNaN(height))
+                win.SizeToContent = SizeToContent.Height;
+            else
+                win.Height = height;
+
+            Border border = new()
+            {
+                CornerRadius = new CornerRadius(10),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(20)
+            };
+            border.SetResourceReference(Border.BackgroundProperty, "HdtPanelBrush");
+            border.SetResourceReference(Border.BorderBrushProperty, "HdtSoftBorderBrush");
+
             Button closeButton = new()
             {
                 Content = "CLOSE",
@@ -78,13 +95,13 @@ namespace CpuTool
             };
             closeButton.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
             closeButton.SetResourceReference(Control.BackgroundProperty, "HdtButtonBrush");
-            Grid.SetRow(closeButton, 2);
             closeButton.Click += (_, _) => win.Close();
 
-            grid.Children.Add(heading);
-            grid.Children.Add(scroll);
-            grid.Children.Add(closeButton);
-            border.Child = grid;
+            if (content is Grid grid)
+                Grid.SetRow(closeButton, grid.RowDefinitions.Count - 1);
+
+            content.Children.Add(closeButton);
+            border.Child = content;
             win.Content = border;
 
             win.KeyDown += (_, e) =>

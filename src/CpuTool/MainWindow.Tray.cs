@@ -14,33 +14,10 @@ namespace CpuTool
     {
         /// <summary>
         /// Lets the user pick which temperatures get their own icon in the notification area. Each
-        /// change is saved at once and the icons are redrawn. Same borderless, owner-centred
-        /// layout as the credits dialog.
+        /// change is saved at once and the icons are redrawn, in the credits dialog's frame.
         /// </summary>
         private void ShowTrayTemperatureWindow()
         {
-            Window win = new()
-            {
-                Title = "Tray Temperature View",
-                Width = 420,
-                SizeToContent = SizeToContent.Height,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                WindowStyle = WindowStyle.None,
-                ResizeMode = ResizeMode.NoResize,
-                AllowsTransparency = true,
-                Background = Brushes.Transparent,
-                Owner = this
-            };
-
-            Border border = new()
-            {
-                CornerRadius = new CornerRadius(10),
-                BorderThickness = new Thickness(1),
-                Padding = new Thickness(20)
-            };
-            border.SetResourceReference(Border.BackgroundProperty, "HdtPanelBrush");
-            border.SetResourceReference(Border.BorderBrushProperty, "HdtSoftBorderBrush");
-
             StackPanel panel = new();
 
             TextBlock title = new()
@@ -92,31 +69,7 @@ namespace CpuTool
                 panel.Children.Add(box);
             }
 
-            Button closeButton = new()
-            {
-                Content = "CLOSE",
-                Width = 120,
-                Height = 34,
-                Margin = new Thickness(0, 14, 0, 0),
-                FontWeight = FontWeights.Bold,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                Style = (Style)FindResource("GrayButtonStyle")
-            };
-            closeButton.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
-            closeButton.SetResourceReference(Control.BackgroundProperty, "HdtButtonBrush");
-            closeButton.Click += (_, _) => win.Close();
-            panel.Children.Add(closeButton);
-
-            border.Child = panel;
-            win.Content = border;
-
-            win.KeyDown += (_, e) =>
-            {
-                if (e.Key == Key.Escape)
-                    win.Close();
-            };
-
-            win.ShowDialog();
+            ShowThemedDialog("Tray Temperature View", 420, double.NaN, panel);
         }
 
         /// <summary>
