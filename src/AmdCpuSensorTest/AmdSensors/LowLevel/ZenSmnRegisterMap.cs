@@ -13,14 +13,16 @@ public sealed class ZenSmnRegisterMap
     /// <summary>
     /// Known maps by family and model range. Tctl is THM_TCON_CUR_TMP on every Zen part; the CCD
     /// registers follow one another, 4 bytes apart, from a base that Zen 4 moved. Zen 1 has none,
-    /// and a CCD that is not fitted reads without its valid bit.
+    /// and a CCD that is not fitted reads without its valid bit. The Zen 3 and Zen 4 server models
+    /// (Family 19h, 10h–1Fh and A0h–AFh) are not mapped.
     /// </summary>
     private static readonly ZenSmnRegisterMap[] KnownMaps =
     {
         new() { Family = 0x17, FirstModel = 0x00, LastModel = 0x2F, TctlRegister = ThmTconCurTmp },
         new() { Family = 0x17, FirstModel = 0x30, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
         new() { Family = 0x19, FirstModel = 0x60, LastModel = 0x7F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
-        new() { Family = 0x19, FirstModel = 0x00, LastModel = 0x5F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
+        new() { Family = 0x19, FirstModel = 0x00, LastModel = 0x0F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
+        new() { Family = 0x19, FirstModel = 0x20, LastModel = 0x5F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
         new() { Family = 0x1A, FirstModel = 0x00, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
     };
 
