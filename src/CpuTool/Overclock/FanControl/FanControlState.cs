@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Text.Json;
-
 namespace CpuTool.Overclock.FanControl
 {
     /// <summary>
@@ -14,61 +10,13 @@ namespace CpuTool.Overclock.FanControl
         public int ManualSpeedPercent { get; set; } = 100;
         public int[] CurveSpeeds { get; set; } = { 20, 30, 40, 55, 70, 85, 100 };
 
-        private static string FilePath
-        {
-            get
-            {
-                var directory = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "FenroVio");
-
-                return Path.Combine(directory, "fan_control_state.json");
-            }
-        }
+        private const string FileName = "fan_control_state.json";
 
         /// <summary>
         /// A missing or unreadable file yields the defaults, so the fans start in Auto.
         /// </summary>
-        internal static FanControlState Load()
-        {
-            try
-            {
-                if (!File.Exists(FilePath))
-                {
-                    return new FanControlState();
-                }
+        internal static FanControlState Load() => OverclockStateFile.Load<FanControlState>(FileName);
 
-                var json = File.ReadAllText(FilePath);
-                return JsonSerializer.Deserialize<FanControlState>(json)
-                       ?? new FanControlState();
-            }
-            catch
-            {
-                return new FanControlState();
-            }
-        }
-
-        internal void Save()
-        {
-            try
-            {
-                var directory = Path.GetDirectoryName(FilePath);
-                if (!string.IsNullOrWhiteSpace(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-
-                var json = JsonSerializer.Serialize(this, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-
-                File.WriteAllText(FilePath, json);
-            }
-            catch
-            {
-                // A failed write keeps the fan settings for this session only.
-            }
-        }
+        internal void Save() => OverclockStateFile.Save(this, FileName);
     }
 }

@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Text.Json;
-
 namespace CpuTool.Overclock.OC
 {
     /// <summary>
@@ -20,62 +16,14 @@ namespace CpuTool.Overclock.OC
         public bool SuppressExternalOverclockWarning { get; set; }
         public string GpuConfiguration { get; set; } = string.Empty;
 
-        private static string FilePath
-        {
-            get
-            {
-                var directory = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "FenroVio");
-
-                return Path.Combine(directory, "nvidia_voltage_state.json");
-            }
-        }
+        private const string FileName = "nvidia_voltage_state.json";
 
         /// <summary>
         /// A missing or unreadable file yields a fresh state with every value zero, so nothing is
         /// reapplied from it.
         /// </summary>
-        internal static NvidiaVoltageState Load()
-        {
-            try
-            {
-                if (!File.Exists(FilePath))
-                {
-                    return new NvidiaVoltageState();
-                }
+        internal static NvidiaVoltageState Load() => OverclockStateFile.Load<NvidiaVoltageState>(FileName);
 
-                var json = File.ReadAllText(FilePath);
-                return JsonSerializer.Deserialize<NvidiaVoltageState>(json)
-                       ?? new NvidiaVoltageState();
-            }
-            catch
-            {
-                return new NvidiaVoltageState();
-            }
-        }
-
-        internal void Save()
-        {
-            try
-            {
-                var directory = Path.GetDirectoryName(FilePath);
-                if (!string.IsNullOrWhiteSpace(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-
-                var json = JsonSerializer.Serialize(this, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-
-                File.WriteAllText(FilePath, json);
-            }
-            catch
-            {
-                // A failed write keeps the values in memory for this session only.
-            }
-        }
+        internal void Save() => OverclockStateFile.Save(this, FileName);
     }
 }
