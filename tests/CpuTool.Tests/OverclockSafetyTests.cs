@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+using CpuTool.Overclock.OC;
 using CpuTool.Overclock.Safety;
 
 namespace CpuTool.Tests;
@@ -29,5 +31,22 @@ public class OverclockSafetyTests
         var both = new OverclockConflictResult { CoreClockChanged = true, VoltageChanged = true };
         Assert.Equal(OverclockConflictType.Multiple, both.Type);
         Assert.True(both.HasConflict);
+    }
+
+    [DllImport("FenroVio.NVAPIBridge.dll")]
+    private static extern void TestDoubleSetLiveOffsets(int core, int memory, int boost);
+
+    [Fact]
+    public void ConflictDetectorReportsOnlyTheOffsetChangedOutsideTheApp()
+    {
+        new NvidiaVoltageState { CoreOffsetMHz = 100, MemoryOffsetMHz = 500, VoltageBoostPercent = 20 }.Save();
+        var gpu = new NvidiaGpuControl();
+        Assert.True(gpu.Initialize(out _) && gpu.DetectFirstGpu(out _, out _));
+
+        TestDoubleSetLiveOffsets(100, 500, 20);
+        Assert.False(new OverclockConflictDetector().CheckNvidia(gpu).HasConflict);
+
+        TestDoubleSetLiveOffsets(150, 500, 20);
+        Assert.Equal(OverclockConflictType.CoreClock, new OverclockConflictDetector().CheckNvidia(gpu).Type);
     }
 }
