@@ -340,8 +340,8 @@ namespace CpuTool
 
         /// <summary>
         /// Empties a sensor section while keeping its first child, which is taken to be the section
-        /// header, and drops the cached values that belong to CPU or memory readings so they are
-        /// rebuilt on the next fill.
+        /// header, and drops the cached values of the removed rows, and of CPU or memory readings,
+        /// so they are rebuilt on the next fill.
         /// </summary>
         private void ClearSection(StackPanel section)
         {
@@ -351,11 +351,14 @@ namespace CpuTool
                 section.Children.RemoveAt(1);
             }
 
-            // Keys holding " / " are spared even when they mention CPU, CORE or memory, so only
-            // the plain per-section entries go. The match is case-sensitive: "Cpu Load" stays,
-            // "CPU Load" is removed.
+            // Every key of this section goes (AddSensor prefixes it with the section's hash), as
+            // its row was just removed; otherwise AddSensor would update the removed row and the
+            // row would vanish. Of the other sections' keys, those holding " / " are spared even
+            // when they mention CPU, CORE or memory. The match is case-sensitive: "Cpu Load"
+            // stays, "CPU Load" is removed.
             var keysToRemove = sensorValues.Keys
                 .Where(k =>
+                    k.StartsWith(section.GetHashCode() + "_") ||
                     !k.Contains(" / ") &&
                     (
                         k == "CPU Utilization" ||
