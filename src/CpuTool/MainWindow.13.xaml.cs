@@ -166,9 +166,10 @@ namespace CpuTool
                 content.Children.Add(sourceBox);
                 // The source list is filled before SelectionChanged is attached, so the first fill
                 // does not apply a curve. The handler reads ch.Curve, which is only created
-                // further down.
+                // further down. The chosen source's key is taken before the refresh, which
+                // selects that key; a cleared selection keeps the key.
                 RefreshBoardFanTemperatureSources(ch);
-                ch.TemperatureSourceCombo.SelectionChanged += (s, e) => { RefreshBoardFanTemperatureSources(ch); if (ch.Curve.IsChecked.GetValueOrDefault()) ApplyBoardFanCurve(ch); };
+                ch.TemperatureSourceCombo.SelectionChanged += (s, e) => { if (ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource source) ch.TemperatureSourceKey = source.Key; RefreshBoardFanTemperatureSources(ch); if (ch.Curve.IsChecked.GetValueOrDefault()) ApplyBoardFanCurve(ch); };
             }
 
             var curveBox = new Border { Padding = new Thickness(10), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 4) };
@@ -217,7 +218,7 @@ namespace CpuTool
                 dot.MouseLeftButtonDown += (s, e) => { ch.DragIndex = idx; ((UIElement)s).CaptureMouse(); e.Handled = true; };
                 // DragIndex -1 stops BoardCurveMouseMove from moving any point. The curve is
                 // applied once more on release.
-                dot.MouseLeftButtonUp += (_, __) => { ch.DragIndex = -1; ch.Canvas.ReleaseMouseCapture(); if (ch.Curve.IsChecked.GetValueOrDefault()) ApplyBoardFanCurve(ch); };
+                dot.MouseLeftButtonUp += (s, __) => { ch.DragIndex = -1; ((UIElement)s).ReleaseMouseCapture(); if (ch.Curve.IsChecked.GetValueOrDefault()) ApplyBoardFanCurve(ch); };
                 ch.Points.Add(dot);
                 ch.Labels.Add(label2);
                 ch.Canvas.Children.Add(label2);
