@@ -8,8 +8,8 @@ namespace CpuTool
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Shows a scrolling text under a title in the themed, borderless dialog (the credits and
-        /// the licence). ShowDialog blocks until it is closed through the button or Escape.
+        /// Shows a scrolling text under a title in the themed, borderless dialog that the credits
+        /// use. ShowDialog blocks until it is closed through the button or Escape.
         /// </summary>
         private void ShowLicenseWindow(string title, string text)
         {
@@ -50,9 +50,9 @@ namespace CpuTool
         }
 
         /// <summary>
-        /// The themed dialog frame around the given content: a borderless, owner-centred window
-        /// whose transparent background lets the rounded, themed border draw the frame, and a
-        /// CLOSE button added last (in a grid, in its last row). A NaN height sizes the window to its content. Escape closes it too; ShowDialog
+        /// The credits dialog's frame around the given content: a borderless, owner-centred
+        /// window with the themed border and a CLOSE button added last (in a grid, in its last
+        /// row). A NaN height sizes the window to its content. Escape closes it too; ShowDialog
         /// blocks until it is closed.
         /// </summary>
         private void ShowThemedDialog(string title, double width, double height, Panel content)

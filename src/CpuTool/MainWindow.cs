@@ -34,8 +34,8 @@ namespace CpuTool
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Shows the Trademarks &amp; Credits text in the themed licence dialog. ShowDialog blocks
-        /// until it is closed through the button or Escape.
+        /// Builds and shows the Trademarks &amp; Credits dialog in code. ShowDialog blocks until it
+        /// is closed through the button or Escape.
         /// </summary>
         private void TrademarksCredits_Click(object sender, RoutedEventArgs e)
         {
@@ -100,7 +100,117 @@ namespace CpuTool
             "All third-party trademarks, APIs, SDKs and libraries remain\n" +
             "the property of their respective owners.";
 
-            ShowLicenseWindow("Trademarks & Credits", tekst);
+            // The button takes its colours by resource reference rather than fixed brushes, so a
+            // theme change while the dialog is open still restyles it.
+            Button closeButton = new()
+            {
+                Content = "CLOSE",
+                Width = 120,
+                Height = 34,
+                Margin = new Thickness(0, 14, 0, 0),
+                FontWeight = FontWeights.Bold,
+                Style = (Style)FindResource("GrayButtonStyle")
+            };
+            closeButton.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
+            closeButton.SetResourceReference(Control.BackgroundProperty, "HdtButtonBrush");
+
+            {
+                // A borderless window with AllowsTransparency and a transparent background lets
+                // the rounded Border draw the visible frame. Owner must be set for CenterOwner to
+                // place the dialog over this window.
+                Window win = new()
+                {
+                    Title = "Trademarks & Credits",
+                    Width = 620,
+                    Height = 640,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    WindowStyle = WindowStyle.None,
+                    ResizeMode = ResizeMode.NoResize,
+                    AllowsTransparency = true,
+                    Background = Brushes.Transparent,
+                    Owner = this,
+
+                    Content = new Border
+                    {
+                        CornerRadius = new CornerRadius(10),
+                        BorderThickness = new Thickness(1),
+                        Padding = new Thickness(20),
+
+                        Child = new Grid
+                        {
+                            RowDefinitions =
+                            {
+                                new RowDefinition { Height = GridLength.Auto },
+                                new RowDefinition { Height = new GridLength(1, GridUnitType.Star) },
+                                new RowDefinition { Height = GridLength.Auto }
+                            }
+                        }
+                    }
+                };
+                {
+                    // The panel brushes are applied after construction because
+                    // SetResourceReference cannot be written in an object initializer.
+                    Border b = (Border)win.Content;
+
+                    b.SetResourceReference(
+                        Border.BackgroundProperty,
+                        "HdtPanelBrush");
+
+                    b.SetResourceReference(
+                        Border.BorderBrushProperty,
+                        "HdtSoftBorderBrush");
+                }
+
+                // The cast depends on the Content built just above being a Border whose child is
+                // the three-row Grid.
+                Grid grid = (Grid)((Border)win.Content).Child;
+
+                TextBlock title = new()
+                {
+                    Text = "Trademarks & Credits",
+                    FontSize = 22,
+                    FontWeight = FontWeights.Bold,
+                    Margin = new Thickness(0, 0, 0, 16),
+                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                };
+                title.SetResourceReference(TextBlock.ForegroundProperty, "HdtTextBrush");
+                {
+                    ScrollViewer scroll = new()
+                    {
+                        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                        HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
+                    };
+
+                    // Row 1 is the star-sized row, so only the text scrolls while the title and
+                    // button keep their natural height.
+                    Grid.SetRow(scroll, 1);
+                    // Horizontal scrolling is disabled, so wrapping takes the viewer's width;
+                    // without that the text would grow sideways instead of wrapping.
+                    TextBlock content = new() { Text = tekst, FontSize = 13, TextWrapping = TextWrapping.Wrap, LineHeight = 19 };
+                    content.SetResourceReference(TextBlock.ForegroundProperty, "HdtTextBrush");
+                    scroll.Content = content;
+
+                    Grid.SetRow(closeButton, 2);
+                    closeButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+
+                    closeButton.Click += (_, _) => win.Close();
+
+                    grid.Children.Add(title);
+                    grid.Children.Add(scroll);
+                    grid.Children.Add(closeButton);
+
+                    // WindowStyle.None removes the caption close button, so Escape and the button
+                    // are the ways to dismiss the dialog.
+                    win.KeyDown += (_, e) =>
+                    {
+                        if (e.Key == Key.Escape)
+                            win.Close();
+                    };
+
+                    win.ShowDialog();
+                }
+
+            }
         }
         private void SupportProject_Click(object sender, RoutedEventArgs e)
         {
