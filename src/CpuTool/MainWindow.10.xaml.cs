@@ -733,8 +733,9 @@ namespace CpuTool
                 if (ok)
                     SaveVfUiState();
 
-                // The state switch below reads _vfLastStateKind after this refresh. If nothing
-                // updates it, it is still UnknownError and the "unclear" branch is shown.
+                // The state switch below reads _vfLastStateKind after this refresh, which sets it
+                // to Locked or Stock from the driver's modified flag; after a timeout, or when the
+                // flag can't be read, it keeps its last value.
                 RefreshNvidiaVfDisplayState();
 
                 // The boxes are rewritten below with updating set, so no neighbour propagation

@@ -446,7 +446,7 @@ namespace CpuTool.Tools.GpuStress
             overlayWindow = null;
 
             // If the window closes during a test, the runner is stopped synchronously on the UI
-            // thread here, with the GPU restore.
+            // thread here, as cancelled by the user.
             if (runner != null)
             {
                 runner.FpsUpdated -= Runner_FpsUpdated;
