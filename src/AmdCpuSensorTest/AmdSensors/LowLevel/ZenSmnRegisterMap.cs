@@ -7,23 +7,29 @@ namespace AmdCpuSensorTest.AmdSensors.LowLevel;
 public sealed class ZenSmnRegisterMap
 {
     private const uint ThmTconCurTmp = 0x00059800;
-    private const uint Zen2CcdTemperatureBase = 0x00059954;
-    private const uint Zen4CcdTemperatureBase = 0x00059B08;
 
     /// <summary>
-    /// Known maps by family and model range. Tctl is THM_TCON_CUR_TMP on every Zen part; the CCD
-    /// registers follow one another, 4 bytes apart, from a base that Zen 4 moved. Zen 1 has none,
-    /// and a CCD that is not fitted reads without its valid bit. The Zen 3 and Zen 4 server models
-    /// (Family 19h, 10h–1Fh and A0h–AFh) are not mapped.
+    /// Known maps by family and model range; the first that holds the model wins. Tctl is
+    /// THM_TCON_CUR_TMP on every Family 17h, 19h and 1Ah part. The CCD registers follow one
+    /// another, 4 bytes apart, from THM_TCON_CUR_TMP plus an offset that depends on the model,
+    /// and a CCD that is not fitted reads without its valid bit. Models without a known CCD
+    /// layout get Tctl only (the last two entries).
     /// </summary>
     private static readonly ZenSmnRegisterMap[] KnownMaps =
     {
-        new() { Family = 0x17, FirstModel = 0x00, LastModel = 0x2F, TctlRegister = ThmTconCurTmp },
-        new() { Family = 0x17, FirstModel = 0x30, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
-        new() { Family = 0x19, FirstModel = 0x60, LastModel = 0x7F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
-        new() { Family = 0x19, FirstModel = 0x00, LastModel = 0x0F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
-        new() { Family = 0x19, FirstModel = 0x20, LastModel = 0x5F, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen2CcdTemperatureBase) },
-        new() { Family = 0x1A, FirstModel = 0x00, LastModel = 0xFF, TctlRegister = ThmTconCurTmp, CcdTemperatureRegisters = CcdRegisters(Zen4CcdTemperatureBase) },
+        Map(0x17, 0x00, 0x2F, 0x154, 4),  // Zen, Zen+
+        Map(0x17, 0x30, 0x9F, 0x154, 8),  // Zen 2
+        Map(0x17, 0xA0, 0xAF, 0x300, 8),
+        Map(0x19, 0x00, 0x0F, 0x154, 8),  // Zen 3
+        Map(0x19, 0x10, 0x1F, 0x300, 12), // server
+        Map(0x19, 0x20, 0x3F, 0x154, 8),  // Zen 3
+        Map(0x19, 0x40, 0x4F, 0x300, 8),
+        Map(0x19, 0x50, 0x5F, 0x154, 8),  // Zen 3
+        Map(0x19, 0x60, 0x7F, 0x308, 8),  // Zen 4 desktop
+        Map(0x19, 0xA0, 0xAF, 0x300, 12), // server
+        Map(0x1A, 0x00, 0xFF, 0x308, 8),
+        Map(0x17, 0x00, 0xFF, 0, 0),
+        Map(0x19, 0x00, 0xFF, 0, 0),
     };
 
     public int Family { get; init; }
@@ -40,8 +46,14 @@ public sealed class ZenSmnRegisterMap
     public bool CcdRequiresValidBit { get; init; } = true;
     public uint CcdValidMask { get; init; } = 0x800;
 
-    private static uint[] CcdRegisters(uint first) =>
-        Enumerable.Range(0, 8).Select(ccd => first + (uint)ccd * 4).ToArray();
+    private static ZenSmnRegisterMap Map(int family, int firstModel, int lastModel, uint ccdOffset, int ccdCount) => new()
+    {
+        Family = family,
+        FirstModel = firstModel,
+        LastModel = lastModel,
+        TctlRegister = ThmTconCurTmp,
+        CcdTemperatureRegisters = Enumerable.Range(0, ccdCount).Select(ccd => ThmTconCurTmp + ccdOffset + (uint)ccd * 4).ToArray()
+    };
 
     public static bool TryGet(int family, int model, out ZenSmnRegisterMap? map)
     {
