@@ -32,7 +32,7 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
 
     private PawnIoMsrAccess? _msrAccess;
     private MsrReader? _msrReader;
-    private PawnIoSmnAccess? _smnAccess;
+    private ISmnAccess? _smnAccess;
     private ZenClockReader? _zenClockReader;
     private RyzenAdjSmuAccess? _ryzenAdj;
 
@@ -126,6 +126,16 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
                 "Zen provider initialization failed: " +
                 ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Puts another SMN backend in place of the PawnIO one that Initialize opened; after a
+    /// successful Initialize the provider is then available when that backend is.
+    /// </summary>
+    internal void AttachSmnAccess(ISmnAccess smnAccess)
+    {
+        _smnAccess = smnAccess;
+        IsAvailable |= _cpuInfo is not null && smnAccess.IsAvailable;
     }
 
     /// <summary>
@@ -1364,7 +1374,7 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
 
         try
         {
-            _smnAccess?.Dispose();
+            (_smnAccess as IDisposable)?.Dispose();
         }
         catch
         {
