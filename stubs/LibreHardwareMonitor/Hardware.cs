@@ -23,21 +23,15 @@ public enum HardwareType
 {
     Motherboard,
     Cpu,
-    Memory,
     GpuNvidia,
     GpuAmd,
     GpuIntel,
     Storage
 }
 
-/// <summary>A path that names one node of the tree, e.g. "/amdcpu/0/temperature/2".</summary>
+/// <summary>The name of one node of the tree; no node is made here, as no hardware is found.</summary>
 public sealed class Identifier
 {
-    private readonly string[] _parts;
-
-    public Identifier(params string[] parts) => _parts = parts;
-
-    public override string ToString() => "/" + string.Join("/", _parts);
 }
 
 /// <summary>The writable side of a control sensor (a fan or pump channel).</summary>

@@ -59,8 +59,6 @@ public sealed class AmdCpuSensorSnapshot
 
     public float? TotalLoadPercent { get; set; }
 
-    /// <summary>Where a value came from, by property name, for the values whose provider says so.</summary>
-    public IReadOnlyDictionary<string, string> Sources => _sources;
-
+    /// <summary>Notes where a value came from, by property name.</summary>
     public void SetSource(string propertyName, string source) => _sources[propertyName] = source;
 }
