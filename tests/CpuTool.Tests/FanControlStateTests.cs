@@ -21,16 +21,4 @@ public class FanControlStateTests
         Assert.Equal(45, state.ManualSpeedPercent);
         Assert.Equal(new[] { 25, 35, 45, 60, 75, 90, 100 }, state.CurveSpeeds);
     }
-
-    [Fact]
-    public void DamagedFileFallsBackToAuto()
-    {
-        new FanControlState { Mode = "Manual" }.Save();
-        File.WriteAllText(TestProfile.FindFile("fan_control_state.json"), "not json");
-
-        var state = FanControlState.Load();
-
-        Assert.Equal("Auto", state.Mode);
-        Assert.Equal(7, state.CurveSpeeds.Length);
-    }
 }

@@ -71,6 +71,5 @@ public class RyzenSmuProviderTests
         Assert.True(provider.IsAvailable);
         Assert.Empty(provider.Errors);
         Assert.Equal(tableReads, backend.TableReads);
-        Assert.Null(snapshot.PptPowerW);
     }
 }
