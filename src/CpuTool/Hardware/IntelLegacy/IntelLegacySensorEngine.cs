@@ -10,8 +10,9 @@ namespace CpuTool.Hardware.IntelLegacy
 {
     /// <summary>
     /// Reads an Intel processor's temperatures, clocks and package power from its model-specific
-    /// registers through the PawnIO Intel MSR module, on a background thread. Per-core registers are
-    /// read while pinned to each logical processor; threads of one core share its sensor.
+    /// registers through an IMsrAccess (by default the PawnIO Intel MSR module), on a background
+    /// thread. Per-core registers are read while pinned to each logical processor; threads of one core
+    /// share its sensor.
     /// </summary>
     public sealed class IntelLegacySensorEngine : IDisposable
     {
@@ -28,7 +29,7 @@ namespace CpuTool.Hardware.IntelLegacy
 
         private readonly int _processorCount;
         private readonly CancellationTokenSource _stop = new();
-        private IntelMsr? _msr;
+        private IMsrAccess? _msr;
         private Thread? _pollThread;
         private IntelLegacySensorSnapshot? _latestSnapshot;
 
@@ -40,10 +41,17 @@ namespace CpuTool.Hardware.IntelLegacy
         private int[] _coreOfProcessor = Array.Empty<int>();
         private int _coreCount;
 
-        public IntelLegacySensorEngine(int processorCount)
+        public IntelLegacySensorEngine(int processorCount, IMsrAccess? msr = null)
         {
             _processorCount = Math.Max(1, processorCount);
+            _msr = msr;
         }
+
+        // Stand-ins for the tests, which run where no thread can be pinned and the TSC is not timed.
+        internal Func<int, Action, bool> RunOnProcessor { get; init; } = ThreadAffinityHelper.TryRunOnLogicalProcessor;
+
+        internal Func<double?> TscFrequencyMHz { get; init; } =
+            () => TscClockReader.TryGetTscFrequencyMHz(out double tscMHz) ? tscMHz : null;
 
         /// <summary>
         /// Returns false when the PawnIO module does not load or the temperature target (TjMax)
@@ -54,10 +62,21 @@ namespace CpuTool.Hardware.IntelLegacy
             if (_pollThread != null)
                 return true;
 
-            _msr ??= new IntelMsr();
+            if (!ReadConstants())
+                return false;
+
+            _pollThread = new Thread(Poll) { IsBackground = true, Name = "Intel legacy sensors" };
+            _pollThread.Start();
+            return true;
+        }
+
+        /// <summary>TjMax, the energy unit, the bus clock and the core map, which every poll uses.</summary>
+        internal bool ReadConstants()
+        {
+            _msr ??= new PawnIoIntelMsrAccess();
 
             // MSR_TEMPERATURE_TARGET bits 23:16: the temperature the thermal readouts count down from.
-            if (!_msr.IsLoaded || !TryRead(MSR_TEMPERATURE_TARGET, out ulong target))
+            if (!_msr.IsAvailable || !TryRead(MSR_TEMPERATURE_TARGET, out ulong target))
                 return false;
 
             _tjMax = (int)((target >> 16) & 0xFF);
@@ -72,15 +91,12 @@ namespace CpuTool.Hardware.IntelLegacy
             // TSC rate over that ratio is the bus clock, e.g. 3600 MHz / 36 = 100 MHz.
             if (TryRead(MSR_PLATFORM_INFO, out ulong platformInfo) &&
                 ((platformInfo >> 8) & 0xFF) is > 0 and var nominalRatio &&
-                TscClockReader.TryGetTscFrequencyMHz(out double tscMHz))
+                TscFrequencyMHz() is double tscMHz)
             {
                 _busClockMHz = tscMHz / nominalRatio;
             }
 
             MapCores();
-
-            _pollThread = new Thread(Poll) { IsBackground = true, Name = "Intel legacy sensors" };
-            _pollThread.Start();
             return true;
         }
 
@@ -109,7 +125,7 @@ namespace CpuTool.Hardware.IntelLegacy
 
                 if (CpuIdReader.IsSupported)
                 {
-                    ThreadAffinityHelper.TryRunOnLogicalProcessor(processor, () =>
+                    RunOnProcessor(processor, () =>
                     {
                         apicId = hasTopologyLeaf
                             ? CpuIdReader.Read(0xB, 0).Edx
@@ -139,7 +155,7 @@ namespace CpuTool.Hardware.IntelLegacy
             }
         }
 
-        private IntelLegacySensorSnapshot ReadSnapshot()
+        internal IntelLegacySensorSnapshot ReadSnapshot()
         {
             var coreTemperatures = new double?[_coreCount];
             double? maxClockMHz = null;
@@ -151,7 +167,7 @@ namespace CpuTool.Hardware.IntelLegacy
                 bool thermOk = false;
                 bool perfOk = false;
 
-                if (!ThreadAffinityHelper.TryRunOnLogicalProcessor(processor, () =>
+                if (!RunOnProcessor(processor, () =>
                     {
                         thermOk = TryRead(IA32_THERM_STATUS, out thermStatus);
                         perfOk = TryRead(IA32_PERF_STATUS, out perfStatus);
@@ -222,7 +238,7 @@ namespace CpuTool.Hardware.IntelLegacy
 
             try
             {
-                if (_msr == null || !_msr.ReadMsr(msr, ref eax, ref edx))
+                if (_msr == null || !_msr.TryRead(msr, out eax, out edx))
                     return false;
             }
             catch
@@ -242,7 +258,7 @@ namespace CpuTool.Hardware.IntelLegacy
 
             try
             {
-                _msr?.Close();
+                (_msr as IDisposable)?.Dispose();
             }
             catch
             {
@@ -250,6 +266,23 @@ namespace CpuTool.Hardware.IntelLegacy
 
             _msr = null;
             _latestSnapshot = null;
+        }
+
+        private sealed class PawnIoIntelMsrAccess : IMsrAccess, IDisposable
+        {
+            private readonly IntelMsr _module = new();
+
+            public bool IsAvailable => _module.IsLoaded;
+            public string BackendName => "PawnIO Intel MSR";
+
+            public bool TryRead(uint msr, out uint eax, out uint edx)
+            {
+                eax = 0;
+                edx = 0;
+                return _module.ReadMsr(msr, ref eax, ref edx);
+            }
+
+            public void Dispose() => _module.Close();
         }
     }
 }
