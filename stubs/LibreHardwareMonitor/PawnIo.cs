@@ -11,17 +11,17 @@ public static class PawnIo
     public static bool IsInstalled => false;
 }
 
-/// <summary>A PawnIO module; it loads only when the driver is installed.</summary>
+/// <summary>
+/// A PawnIO module that reads model-specific registers; it loads only when the driver is installed.
+/// </summary>
 public abstract class PawnIoModule
 {
-    public bool IsLoaded { get; } = PawnIo.IsInstalled;
-
     protected InvalidOperationException NotLoaded() =>
         new($"The PawnIO module {GetType().Name} is not loaded.");
 
     protected void ThrowIfNotLoaded()
     {
-        if (!IsLoaded)
+        if (!PawnIo.IsInstalled)
             throw NotLoaded();
     }
 
@@ -61,7 +61,9 @@ public sealed class AmdFamily17 : PawnIoModule
 }
 
 /// <summary>The NVIDIA GPU module: the thermal channels of a GPU at a PCI address.</summary>
-public sealed class Nvidia : PawnIoModule
+public sealed class Nvidia
 {
+    public bool IsLoaded => PawnIo.IsInstalled;
+
     public bool TryReadThermalChannels(uint bus, uint device, uint function, float?[] channels) => false;
 }
