@@ -75,12 +75,13 @@ namespace CpuTool
         }
 
         /// <summary>
-        /// Read-modify-write of the whole file. If the load failed, saving here replaces the
-        /// previous contents with just this result.
+        /// Read-modify-write of the whole file. If the file could not be read, this result is
+        /// not saved and the previous contents are kept.
         /// </summary>
         public static void Add(CpuBenchmarkResult result)
         {
-            var results = Load();
+            if (!TryLoadForUpdate(FilePath, out List<CpuBenchmarkResult> results))
+                return;
             results.Add(result);
             Save(results);
         }
@@ -88,6 +89,30 @@ namespace CpuTool
         public static void Clear()
         {
             Save(new List<CpuBenchmarkResult>());
+        }
+
+        /// <summary>
+        /// Reads a score file before a result is added. False only when the file exists but can't
+        /// be read; a missing or malformed file gives an empty list.
+        /// </summary>
+        internal static bool TryLoadForUpdate<T>(string filePath, out List<T> results)
+        {
+            results = new List<T>();
+            try
+            {
+                if (File.Exists(filePath))
+                    results = JsonSerializer.Deserialize<List<T>>(File.ReadAllText(filePath))
+                              ?? new List<T>();
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return false;
+            }
+            catch
+            {
+                return true;
+            }
         }
     }
 }
