@@ -647,7 +647,7 @@ namespace CpuTool
 
             try
             {
-                runner =
+                var startingRunner =
                     new GpuBenchmarkDirect3DRunner(
                         hwnd,
                         width,
@@ -659,21 +659,32 @@ namespace CpuTool
                 // Escape can still be handled while the runner prepares.
                 await Task.Run(() =>
                 {
-                    runner.Start();
+                    startingRunner.Start();
                 });
 
-                // Escape may have been pressed during the await; DisposeRunner nulls the field and
-                // sets the flag, so both are checked before the runner is touched again.
-                if (benchmarkCancelled || runner == null)
+                // Escape may have been pressed during the await; the runner is only stored in the
+                // field after Start returns, so it is torn down here instead.
+                if (benchmarkCancelled)
                 {
+                    startingRunner.Stop(false);
+                    startingRunner.Dispose();
                     return;
                 }
+
+                runner = startingRunner;
 
                 TitleText.Text = "GPU Benchmark Running...";
                 TitleText.Visibility = Visibility.Collapsed;
             }
             catch (Exception)
             {
+                Mouse.OverrideCursor = null;
+
+                if (benchmarkCancelled)
+                {
+                    return;
+                }
+
                 MessageBox.Show(
                     "GPU Benchmark cannot be started.\n\n" +
                     "DirectX 11 compatible graphics card and driver are required.\n\n" +
