@@ -30,7 +30,12 @@ public partial class MainWindow : Window
         /// the whole tree.
         /// </summary>
         public void VisitComputer(IComputer computer) => computer.Traverse(this);
-        public void VisitHardware(IHardware hardware) => hardware.Update();
+        public void VisitHardware(IHardware hardware)
+        {
+            hardware.Update();
+            foreach (IHardware subHardware in hardware.SubHardware)
+                subHardware.Accept(this);
+        }
         public void VisitSensor(ISensor sensor) { }
         public void VisitParameter(IParameter parameter) { }
     }

@@ -66,6 +66,8 @@ public interface IHardware
     IHardware[] SubHardware { get; }
     ISensor[] Sensors { get; }
 
+    void Accept(IVisitor visitor);
+
     void Update();
 }
 
