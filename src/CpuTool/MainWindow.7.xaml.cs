@@ -999,6 +999,7 @@ namespace CpuTool
                         }
 
                         if ((caseFanRpm == "0 RPM" || string.IsNullOrWhiteSpace(caseFanRpm)) &&
+                            sensor.SensorType == SensorType.Fan &&
                             (name.Contains("system fan") || name.Contains("sys fan") ||
                              name.Contains("chassis fan") || name.Contains("cha fan") ||
                              name.Contains("case fan") || name.Contains("fan #2") ||
