@@ -1,5 +1,8 @@
+using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace CpuTool.Tools.GpuStress;
@@ -100,5 +103,27 @@ public class GpuBenchmarkOverlay : Window
         owner.LocationChanged += (s, e) => { Left = owner.Left; Top = owner.Top; };
         owner.SizeChanged += (s, e) => { Width = owner.ActualWidth; Height = owner.ActualHeight; };
         owner.Closed += (s, e) => Close();
+        SourceInitialized += (s, e) => MakeClickThrough(this);
+    }
+
+    private const int GwlExStyle = -20;
+    private const int WsExTransparent = 0x00000020;
+    private const int WsExNoActivate = 0x08000000;
+
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+
+    /// <summary>
+    /// Lets clicks pass through the window at the native level and keeps it from being activated,
+    /// so the semi-opaque boxes never take focus from the owner.
+    /// </summary>
+    internal static void MakeClickThrough(Window window)
+    {
+        IntPtr hwnd = new WindowInteropHelper(window).Handle;
+        int style = GetWindowLong(hwnd, GwlExStyle);
+        SetWindowLong(hwnd, GwlExStyle, style | WsExTransparent | WsExNoActivate);
     }
 }
