@@ -93,6 +93,7 @@ namespace CpuTool.Tools.GpuStress;
           owner.LocationChanged += Owner_LocationChanged;
           owner.SizeChanged += Owner_SizeChanged;
           owner.Closed += Owner_Closed;
+          SourceInitialized += (s, e) => GpuBenchmarkOverlay.MakeClickThrough(this);
       }
 
       /// <summary>
