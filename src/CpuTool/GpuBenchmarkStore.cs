@@ -46,9 +46,10 @@ namespace CpuTool
 
         public static void Add(GpuBenchmarkResult result)
         {
-            // Rewrites the whole file on each add; if loading failed, earlier results are replaced
-            // by this one.
-            var list = Load();
+            // Rewrites the whole file on each add; if the file could not be read, this result is
+            // not saved and the earlier results are kept.
+            if (!CpuBenchmarkStore.TryLoadForUpdate(FilePath, out List<GpuBenchmarkResult> list))
+                return;
             list.Add(result);
             Save(list);
         }
