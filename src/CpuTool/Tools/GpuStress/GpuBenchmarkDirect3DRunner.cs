@@ -8098,11 +8098,8 @@ void CSMain(
         /// </summary>
         private void RenderFrame()
         {
-            var timeSpan =
-                stopwatch.Elapsed;
-
             var time =
-                timeSpan.TotalSeconds;
+                stopwatch.Elapsed.TotalSeconds;
 
             // Past the end of all slots, the run stops from the render thread. RenderLoop then
             // sees running as false and exits.
