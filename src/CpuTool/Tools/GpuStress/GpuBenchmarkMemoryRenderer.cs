@@ -301,7 +301,7 @@ float4 PSMain(VSOut i) : SV_TARGET
             try
             {
                 ReleaseWorkingSet();
-                textureSize = (uint)candidate.Item1;
+                textureSize = candidate.Item1;
                 activeTextureCount = candidate.Item2;
                 for (int i = 0; i < activeTextureCount; i++)
                 {
