@@ -317,8 +317,6 @@ namespace CpuTool.Tools.GpuStress
                 stopwatch.Elapsed.TotalSeconds > 0
                     ? totalFrames / stopwatch.Elapsed.TotalSeconds : 0;
 
-            double resultMaxFps = benchmarkMaxFps;
-
             TestFinished?.Invoke(
                 new GpuStressResult
                 {
@@ -326,7 +324,7 @@ namespace CpuTool.Tools.GpuStress
                     Duration = stopwatch.Elapsed,
                     TotalFrames = totalFrames,
                     AverageFps = average,
-                    MaxFps = resultMaxFps
+                    MaxFps = benchmarkMaxFps
                 }
             );
         }
