@@ -4458,8 +4458,8 @@ float4 main(PS_INPUT input) : SV_TARGET
 
             float z = 0.12f;
 
-            int columns = 7;
-            int rows = 4;
+            int rows = 7;
+            int columns = 4;
 
             float radius = 0.045f;
 
@@ -4469,9 +4469,9 @@ float4 main(PS_INPUT input) : SV_TARGET
             float startY = 0.34f;
             float startZ = z - 0.25f;
 
-            for (int row = 0; row < columns; row++)
+            for (int row = 0; row < rows; row++)
             {
-                for (int col = 0; col < rows; col++)
+                for (int col = 0; col < columns; col++)
                 {
                     float hexY =
                         startY + row * spacingY;
