@@ -1802,9 +1802,9 @@ namespace CpuTool.Tools.GpuStress
         {
             int bladeCount = 11;
 
-            float frontZ = 0.07f;
-            float frontPlate = -frontZ * 0.5f;
-            float rearPlate = frontZ * 0.5f;
+            float bladeThickness = 0.07f;
+            float frontPlate = -bladeThickness * 0.5f;
+            float rearPlate = bladeThickness * 0.5f;
 
             for (int blade = 0; blade < bladeCount; blade++)
             {
