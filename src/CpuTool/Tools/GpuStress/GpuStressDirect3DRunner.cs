@@ -3029,7 +3029,7 @@ float4 main(
         private void DrawMesh(
             ID3D11Buffer vb,
             ID3D11Buffer ib,
-            int indices,
+            int indexCount,
             Matrix4x4 world,
             float time,
             Vector4 color,
@@ -3166,7 +3166,7 @@ float4 main(
                 0);
 
             context.DrawIndexed(
-                (uint)indices,
+                (uint)indexCount,
                 0,
                 0);
         }
