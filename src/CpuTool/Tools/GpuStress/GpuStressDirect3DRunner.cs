@@ -4714,8 +4714,8 @@ float4 main(PS_INPUT input) : SV_TARGET
             // key gap, so 43 contacts are built. Example: i = 45 puts a contact at x 1.72.
             int contactCount = 46;
 
-            float setFrom = -0.080f;
-            float setTo = 0.04f;
+            float firstContactX = -0.080f;
+            float contactSpacing = 0.04f;
 
             for (int i = 0; i < contactCount; i++)
             {
@@ -4724,7 +4724,7 @@ float4 main(PS_INPUT input) : SV_TARGET
                     i == 12)
                     continue;
 
-                float cx = setFrom + i * setTo;
+                float cx = firstContactX + i * contactSpacing;
 
                 AddBox(
                     vertices,
