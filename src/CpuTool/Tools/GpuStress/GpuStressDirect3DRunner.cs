@@ -17,7 +17,7 @@ using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfBitmapImage = System.Windows.Media.Imaging.BitmapImage;
 using WpfFormatConvertedBitmap = System.Windows.Media.Imaging.FormatConvertedBitmap;
 using WpfPixelFormats = System.Windows.Media.PixelFormats;
-using WpfGetPixelFormatsMethod = System.Windows.Media.Imaging.BitmapSource;
+using WpfBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 namespace CpuTool.Tools.GpuStress
 {
     /// <summary>
