@@ -2515,7 +2515,7 @@ namespace CpuTool.Overclock.OC
 
    if (TryGetVoltageBoostPercent(
      out int initialVoltageBoostPercent,
-     out string voltageError))
+     out _))
    {
     _initialVoltageBoostPercent =
      initialVoltageBoostPercent;
