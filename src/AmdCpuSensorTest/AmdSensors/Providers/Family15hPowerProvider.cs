@@ -279,20 +279,20 @@ public sealed class Family15hPowerProvider : IAmdSensorProvider
             // timestamp delta. The sum is divided by 1,000,000 below, so each term is taken as
             // microwatts. Example: delta 500, ratio 10, timestamp delta 5,000,000 gives 1 unit
             // here.
-            double computeUnitWatts =
+            double computeUnitMicroWatts =
                 ((double)accumulatorDelta *
                  _powerSampleRatio *
                  1000.0) / ptscDelta;
 
-            if (double.IsNaN(computeUnitWatts) ||
+            if (double.IsNaN(computeUnitMicroWatts) ||
                 double.IsInfinity(
-                    computeUnitWatts) ||
-                computeUnitWatts < 0)
+                    computeUnitMicroWatts) ||
+                computeUnitMicroWatts < 0)
             {
                 continue;
             }
 
-            totalMicroWatts += computeUnitWatts;
+            totalMicroWatts += computeUnitMicroWatts;
             validReadings++;
         }
 
