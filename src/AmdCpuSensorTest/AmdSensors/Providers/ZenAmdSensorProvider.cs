@@ -252,44 +252,44 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
             snapshot.SocVoltageV ??= socVoltageV;
         }
 
-        float? limitPowerW = null;
+        float? pptPowerW = null;
 
-        float? limitCurrentA = null;
+        float? pptLimitW = null;
 
         // The fast PPT value is preferred. The STAPM value is used only when fast is unavailable
         // or out of range.
         if (_ryzenAdj.TryGetFastValue(out float fastPptW) &&
             IsReasonablePower(fastPptW))
         {
-            limitPowerW = fastPptW;
+            pptPowerW = fastPptW;
         }
         else if (_ryzenAdj.TryGetStapmValue(out float stapmPptW) &&
                  IsReasonablePower(stapmPptW))
         {
-            limitPowerW = stapmPptW;
+            pptPowerW = stapmPptW;
         }
 
         if (_ryzenAdj.TryGetFastLimit(out float fastPptLimitW) &&
             IsReasonablePower(fastPptLimitW) &&
             fastPptLimitW > 0)
         {
-            limitCurrentA = fastPptLimitW;
+            pptLimitW = fastPptLimitW;
         }
         else if (_ryzenAdj.TryGetStapmLimit(out float stapmPptLimitW) &&
                  IsReasonablePower(stapmPptLimitW) &&
                  stapmPptLimitW > 0)
         {
-            limitCurrentA = stapmPptLimitW;
+            pptLimitW = stapmPptLimitW;
         }
 
-        if (limitPowerW is not null)
+        if (pptPowerW is not null)
         {
-            snapshot.PptPowerW ??= limitPowerW.Value;
+            snapshot.PptPowerW ??= pptPowerW.Value;
         }
 
-        if (limitCurrentA is not null)
+        if (pptLimitW is not null)
         {
-            snapshot.PptLimitW ??= limitCurrentA.Value;
+            snapshot.PptLimitW ??= pptLimitW.Value;
         }
 
         if (snapshot.PptPowerW is float pptP &&
