@@ -626,7 +626,7 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
 
         // The MSRs are per-core and must be read on the target logical processor. If pinning
         // fails, nothing is updated and the previous sample stays as the baseline.
-        bool changed =
+        bool pinned =
             ThreadAffinityHelper.TryRunOnLogicalProcessor(
                 logicalProcessor,
                 () =>
@@ -652,7 +652,7 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
                             out coreEnergy);
                 });
 
-        if (!changed)
+        if (!pinned)
         {
             return;
         }
