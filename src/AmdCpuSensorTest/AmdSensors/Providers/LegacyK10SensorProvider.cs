@@ -184,15 +184,15 @@ private void UpdateTemperature(
         {
             // The value is CurTmp in bits 31:21, in 1/8 °C steps. For example, a field of 0x1A0
             // (416) gives 52.0 °C.
-            float rasTemp = ((rawTemperature >> 21) & 0x7FF) / 8.0f;
+            float reportedTemperature = ((rawTemperature >> 21) & 0x7FF) / 8.0f;
 
             // An all-zero register is treated as unreadable even though it would decode to a valid
             // 0 °C.
             if (rawTemperature != 0 &&
-                IsReasonableTemperature(rasTemp))
+                IsReasonableTemperature(reportedTemperature))
             {
-                snapshot.PackageTemperatureC = rasTemp;
-                snapshot.TctlTemperatureC = rasTemp;
+                snapshot.PackageTemperatureC = reportedTemperature;
+                snapshot.TctlTemperatureC = reportedTemperature;
 
                 snapshot.SetSource(
                     nameof(AmdCpuSensorSnapshot.PackageTemperatureC),
