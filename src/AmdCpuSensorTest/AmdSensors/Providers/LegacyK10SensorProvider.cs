@@ -441,7 +441,7 @@ private void UpdateClocksAndVoltages(
                 "[K10-DIAG]   Clock calculation skipped.");
         }
 
-        uint voidRaw = (eax >> 9) & 0x7F;
+        uint coreVidRaw = (eax >> 9) & 0x7F;
 
         float voltage;
 
@@ -451,7 +451,7 @@ private void UpdateClocksAndVoltages(
             // DecodeSvi2Voltage expects.
             uint coreVid =
                 ((eax >> 13) & 0x80) |
-                voidRaw;
+                coreVidRaw;
 
             // The upper eight bits are taken whole, so in this path the NB VID includes bit 24,
             // unlike the SVI1 path, which starts at bit 25.
@@ -492,7 +492,7 @@ private void UpdateClocksAndVoltages(
         }
         else
         {
-            uint coreVid = voidRaw;
+            uint coreVid = coreVidRaw;
 
             voltage =
                 DecodeSvi1Voltage(coreVid);
