@@ -125,7 +125,7 @@ public sealed class RyzenSmuProvider : IAmdSensorProvider
             return null;
 
         // Descriptors with the "unknown" parser never yield metrics.
-        if (_tableDescriptor.ParserId == "unknown")
+        if (_tableDescriptor.ParserId == SmuTableRegistry.UnknownParserId)
             return null;
 
         int size = _tableDescriptor.ExpectedSizeBytes;
