@@ -164,17 +164,17 @@ namespace CpuTool
 
                 // Peak clock is preferred, then average core clock, then effective clock. For
                 // example, peak null, average 4200 and effective 3900 gives 4200 MHz.
-                if ((modernFb.PeakClockMHz ?? modernFb.AverageCoreClockMHz ?? modernFb.EffectiveClockMHz) is float minc && minc > 0)
+                if ((modernFb.PeakClockMHz ?? modernFb.AverageCoreClockMHz ?? modernFb.EffectiveClockMHz) is float clockMhz && clockMhz > 0)
                 {
-                    currentCpuClock = minc;
+                    currentCpuClock = clockMhz;
                     hasLiveDerivedCpuClock = true;
-                    maxCpuClock = Math.Max(maxCpuClock, minc);
-                    maxClock = Math.Max(maxClock, minc);
+                    maxCpuClock = Math.Max(maxCpuClock, clockMhz);
+                    maxClock = Math.Max(maxClock, clockMhz);
                 }
 
-                if ((modernFb.CoreVoltageV ?? modernFb.CoreVidV) is float vv && vv > 0)
+                if ((modernFb.CoreVoltageV ?? modernFb.CoreVidV) is float voltage && voltage > 0)
                 {
-                    cpuVoltage = vv.ToString("0.000") + " V";
+                    cpuVoltage = voltage.ToString("0.000") + " V";
                 }
 
                 if (modernFb.BusClockMHz is float bmhz && bmhz > 0)
@@ -182,18 +182,18 @@ namespace CpuTool
                     busClock = bmhz.ToString("0.0") + " MHz";
                 }
 
-                if (modernFb.PackagePowerW is float pwf && pwf > 0)
+                if (modernFb.PackagePowerW is float packagePower && packagePower > 0)
                 {
-                    powerValue = pwf;
+                    powerValue = packagePower;
                     powerText = powerValue.ToString("0.0") + " W";
                     overlayCpuPowerValue = powerValue;
                 }
 
                 // Load is taken even when it is zero, unlike the other snapshot values, because 0%
                 // is a valid idle reading.
-                if (modernFb.TotalLoadPercent is float ld)
+                if (modernFb.TotalLoadPercent is float totalLoad)
                 {
-                    cpuSensorLoad = ld;
+                    cpuSensorLoad = totalLoad;
                     cpuLoad = cpuSensorLoad.ToString("0") + " %";
                     overlayCpuLoadValue = cpuSensorLoad;
                 }
@@ -610,10 +610,10 @@ namespace CpuTool
                         // maximum. The running maximum never decreases.
                         if (amdDetection.HighestCoreClock.HasValue)
                         {
-                            double ckk = amdDetection.HighestCoreClock.Value;
-                            currentCpuClock = ckk;
-                            maxClock = Math.Max(maxClock, ckk);
-                            maxCpuClock = Math.Max(maxCpuClock, ckk);
+                            double highestClock = amdDetection.HighestCoreClock.Value;
+                            currentCpuClock = highestClock;
+                            maxClock = Math.Max(maxClock, highestClock);
+                            maxCpuClock = Math.Max(maxCpuClock, highestClock);
                         }
 
                         if (string.IsNullOrWhiteSpace(busClock) && amdDetection.BusClock.HasValue)
@@ -650,9 +650,9 @@ namespace CpuTool
                     {
                         if (packageTemp <= 0 || double.IsNaN(packageTemp))
                         {
-                            if ((fb.PackageTemperatureC ?? fb.TdieTemperatureC ?? fb.TctlTemperatureC) is float tfb && tfb > 0)
+                            if ((fb.PackageTemperatureC ?? fb.TdieTemperatureC ?? fb.TctlTemperatureC) is float fallbackTemp && fallbackTemp > 0)
                             {
-                                packageTemp = tfb;
+                                packageTemp = fallbackTemp;
                                 packageTempText = packageTemp.ToString("0") + " °C";
                                 overlayCpuTempValue = packageTemp;
                             }
@@ -697,9 +697,9 @@ namespace CpuTool
                             }
                         }
 
-                        if (string.IsNullOrWhiteSpace(cpuVoltage) && (fb.CoreVoltageV ?? fb.CoreVidV) is float keyV && keyV > 0)
+                        if (string.IsNullOrWhiteSpace(cpuVoltage) && (fb.CoreVoltageV ?? fb.CoreVidV) is float voltage && voltage > 0)
                         {
-                            cpuVoltage = keyV.ToString("0.000") + " V";
+                            cpuVoltage = voltage.ToString("0.000") + " V";
                         }
 
                         if (fb.NorthbridgeVoltageV is float nbf)
@@ -769,10 +769,10 @@ namespace CpuTool
                         if (coreTemps != null && intelFb.PhysicalCoreTemperaturesC is { Count: > 0 })
                         {
                             int lim = Math.Min(coreTemps.Length, intelFb.PhysicalCoreTemperaturesC.Count);
-                            for (int zz = 0; zz < lim; zz++)
+                            for (int i = 0; i < lim; i++)
                             {
-                                if (intelFb.PhysicalCoreTemperaturesC[zz] is double cd)
-                                    coreTemps[zz] = (float)cd;
+                                if (intelFb.PhysicalCoreTemperaturesC[i] is double coreTemp)
+                                    coreTemps[i] = (float)coreTemp;
                             }
                         }
                     }
@@ -789,9 +789,9 @@ namespace CpuTool
                                 continue;
 
                             double? fbT = GetLaptopCpuTemperatureFallback(outerHw);
-                            if (fbT is double xf && xf > 0)
+                            if (fbT is double fallbackTemp && fallbackTemp > 0)
                             {
-                                packageTemp = xf;
+                                packageTemp = fallbackTemp;
                                 packageTempText = packageTemp.ToString("0") + " °C";
                                 overlayCpuTempValue = packageTemp;
                                 break;
