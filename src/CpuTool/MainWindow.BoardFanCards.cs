@@ -211,8 +211,8 @@ namespace CpuTool
                 var idx = i;
                 var dot = new Ellipse { Width = 14, Height = 14, Cursor = Cursors.SizeNS };
                 DynamicResource(dot, Shape.FillProperty, "HdtMutedTextBrush");
-                var label2 = new TextBlock { FontSize = 9, IsHitTestVisible = false };
-                DynamicResource(label2, TextBlock.ForegroundProperty, "HdtRedBrush");
+                var valueLabel = new TextBlock { FontSize = 9, IsHitTestVisible = false };
+                DynamicResource(valueLabel, TextBlock.ForegroundProperty, "HdtRedBrush");
                 // Capturing the mouse keeps the drag going when the pointer leaves the 14 px dot.
                 // The canvas MouseMove handler does the actual dragging.
                 dot.MouseLeftButtonDown += (s, e) => { ch.DragIndex = idx; ((UIElement)s).CaptureMouse(); e.Handled = true; };
@@ -220,8 +220,8 @@ namespace CpuTool
                 // applied once more on release.
                 dot.MouseLeftButtonUp += (s, __) => { ch.DragIndex = -1; ((UIElement)s).ReleaseMouseCapture(); if (ch.Curve.IsChecked.GetValueOrDefault()) ApplyBoardFanCurve(ch); };
                 ch.Points.Add(dot);
-                ch.Labels.Add(label2);
-                ch.Canvas.Children.Add(label2);
+                ch.Labels.Add(valueLabel);
+                ch.Canvas.Children.Add(valueLabel);
                 ch.Canvas.Children.Add(dot);
             }
 

@@ -166,13 +166,13 @@ public partial class MainWindow : Window, IComponentConnector
 		frameworkElementFactory10.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 		frameworkElementFactory9.AppendChild(frameworkElementFactory10);
 		controlTemplate4.VisualTree = frameworkElementFactory9;
-		Trigger item = new Trigger
+		Trigger startHoverTrigger = new Trigger
 		{
 			Property = UIElement.IsMouseOverProperty,
 			Value = true
 		};
-		item.Setters.Add(new Setter(Border.BackgroundProperty, hdtButtonHoverBrush, "StartBorder"));
-		controlTemplate4.Triggers.Add(item);
+		startHoverTrigger.Setters.Add(new Setter(Border.BackgroundProperty, hdtButtonHoverBrush, "StartBorder"));
+		controlTemplate4.Triggers.Add(startHoverTrigger);
 		menuItem3.Template = controlTemplate4;
 		menuItem3.Click += delegate
 		{
@@ -194,19 +194,19 @@ public partial class MainWindow : Window, IComponentConnector
 	{
 		// Scene numbers (1-6) of the checked tests, in ascending order. For example, a selection
 		// of {true,false,true} gives [1,3].
-		int[] array = (from i in Enumerable.Range(0, _gpuBenchmarkTestSelection.Length)
+		int[] sceneNumbers = (from i in Enumerable.Range(0, _gpuBenchmarkTestSelection.Length)
 			where _gpuBenchmarkTestSelection[i]
 			select i + 1).ToArray();
-		if (array.Length == 0)
+		if (sceneNumbers.Length == 0)
 		{
 			MessageBox.Show("Select at least one GPU test.", "GPU Benchmark", MessageBoxButton.OK, MessageBoxImage.Information);
 			return;
 		}
 		// When nothing is selected, the displayed text of the combo item is used, with a 1080p
 		// default. GpuBenchmarkService receives this text as it stands.
-		string text = (GpuBenchmarkResolutionBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "1920x1080 (1080P)";
+		string resolution = (GpuBenchmarkResolutionBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "1920x1080 (1080P)";
 		string preset = (GpuBenchmarkModeBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Standard";
-		GpuBenchmarkResult gpuBenchmarkResult = GpuBenchmarkService.Run(this, overlayGpuName, text, preset, GetGpuStressSensorsForTest, GetCpuStressSensorsForTest, array);
+		GpuBenchmarkResult gpuBenchmarkResult = GpuBenchmarkService.Run(this, overlayGpuName, resolution, preset, GetGpuStressSensorsForTest, GetCpuStressSensorsForTest, sceneNumbers);
 		// A null result means no score is shown and the panel is left unchanged.
 		if (gpuBenchmarkResult != null)
 		{
@@ -403,42 +403,42 @@ public partial class MainWindow : Window, IComponentConnector
 	/// </summary>
 	private static ISensor? MatchFanSensor(ISensor control, List<ISensor> fans, HashSet<ISensor> used)
 	{
-		List<ISensor> list = fans.Where((ISensor f) => !used.Contains(f)).ToList();
-		if (list.Count == 0)
+		List<ISensor> unusedFans = fans.Where((ISensor f) => !used.Contains(f)).ToList();
+		if (unusedFans.Count == 0)
 		{
 			return null;
 		}
-		ISensor val = list.FirstOrDefault((ISensor f) => f.Name.Equals(control.Name, StringComparison.OrdinalIgnoreCase));
-		if (val != null)
+		ISensor sameName = unusedFans.FirstOrDefault((ISensor f) => f.Name.Equals(control.Name, StringComparison.OrdinalIgnoreCase));
+		if (sameName != null)
 		{
-			return val;
+			return sameName;
 		}
 		string kind = BoardFanKind(control.Name);
-		List<ISensor> list2 = list.Where((ISensor f) => BoardFanKind(f.Name) == kind).ToList();
+		List<ISensor> sameKind = unusedFans.Where((ISensor f) => BoardFanKind(f.Name) == kind).ToList();
 		// A kind match counts at once only when it is unique. With two fans of the same kind, the
 		// Index match decides first.
-		if (list2.Count == 1)
+		if (sameKind.Count == 1)
 		{
-			return list2[0];
+			return sameKind[0];
 		}
-		ISensor obj = list.FirstOrDefault((ISensor f) => f.Index == control.Index);
+		ISensor sameIndex = unusedFans.FirstOrDefault((ISensor f) => f.Index == control.Index);
 		ISensor result;
-		if (obj == null)
+		if (sameIndex == null)
 		{
-			result = list2.FirstOrDefault();
+			result = sameKind.FirstOrDefault();
 			if (result == null)
 			{
-				if (list.Count != 1)
+				if (unusedFans.Count != 1)
 				{
 					return null;
 				}
-				ISensor item = list[0];
+				ISensor item = unusedFans[0];
 				return item;
 			}
 		}
 		else
 		{
-			result = obj;
+			result = sameIndex;
 		}
 		return result;
 	}
@@ -469,10 +469,10 @@ public partial class MainWindow : Window, IComponentConnector
 		}
 		if (key.Equals("MB", StringComparison.OrdinalIgnoreCase))
 		{
-			float? num = FindBestMotherboardTemperatureSensor()?.Value;
-			if (num.HasValue)
+			float? boardTemp = FindBestMotherboardTemperatureSensor()?.Value;
+			if (boardTemp.HasValue)
 			{
-				float valueOrDefault = num.GetValueOrDefault();
+				float valueOrDefault = boardTemp.GetValueOrDefault();
 				if (valueOrDefault > 0f && valueOrDefault <= 110f && !float.IsNaN(valueOrDefault))
 				{
 					return valueOrDefault;
@@ -523,7 +523,7 @@ public partial class MainWindow : Window, IComponentConnector
 		{
 			// SelectedItem is set only when it differs, so SelectionChanged does not fire on every
 			// refresh.
-			if (!(ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource boardFanTemperatureSource2) || !boardFanTemperatureSource2.Key.Equals(wanted, StringComparison.OrdinalIgnoreCase))
+			if (!(ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource selectedSource) || !selectedSource.Key.Equals(wanted, StringComparison.OrdinalIgnoreCase))
 			{
 				ch.TemperatureSourceCombo.SelectedItem = boardFanTemperatureSource;
 			}

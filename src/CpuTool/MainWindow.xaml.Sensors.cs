@@ -371,11 +371,11 @@ namespace CpuTool
                         "Libre Extra / " +
                         (isMotherboard ? "Board" : isCpu ? "CPU" : "GPU") +
                         " / " + sensor.SensorType.ToString() + " / " + original;
-                    string value1 = value.ToString(format) + suffix;
-                    string maxValue1 = UpdateMaxValue(stableKey, value).ToString(format) + suffix;
+                    string valueText = value.ToString(format) + suffix;
+                    string maxText = UpdateMaxValue(stableKey, value).ToString(format) + suffix;
                     // Only temperature rows get the temperature color scale. All other rows use
                     // the plain info brush.
-                    AddSensor(targetSection, displayName, value1, maxValue1, suffix == " °C" ? GetTemperatureBrush(value) : InfoBrush);
+                    AddSensor(targetSection, displayName, valueText, maxText, suffix == " °C" ? GetTemperatureBrush(value) : InfoBrush);
                 }
             }
         }
