@@ -210,9 +210,7 @@ public partial class MainWindow : Window, IComponentConnector
 		// A null result means no score is shown and the panel is left unchanged.
 		if (gpuBenchmarkResult != null)
 		{
-			TextBlock gpuScoreText = GpuScoreText;
-			int num = gpuBenchmarkResult.Score;
-			gpuScoreText.Text = num.ToString("N0");
+			GpuScoreText.Text = gpuBenchmarkResult.Score.ToString("N0");
 			RefreshGpuBenchmarkPanel();
 		}
 	}
@@ -432,8 +430,7 @@ public partial class MainWindow : Window, IComponentConnector
 				{
 					return null;
 				}
-				ISensor item = unusedFans[0];
-				return item;
+				return unusedFans[0];
 			}
 		}
 		else
@@ -491,8 +488,7 @@ public partial class MainWindow : Window, IComponentConnector
 		List<BoardFanTemperatureSource> result = new List<BoardFanTemperatureSource>();
 		void addIfAvailable(string key, string label)
 		{
-			double? num = ReadBoardFanTemperature(key);
-			if (num.HasValue)
+			if (ReadBoardFanTemperature(key).HasValue)
 			{
 				result.Add(new BoardFanTemperatureSource { Key = key, Label = label, ReadValue = () => ReadBoardFanTemperature(key) });
 			}
