@@ -1,5 +1,5 @@
-using Ch = System.Windows.Controls.Primitives;
-using I3 = System.Runtime.InteropServices;
+using System.Windows.Controls.Primitives;
+using System.Runtime.InteropServices;
 using LibreHardwareMonitor.Hardware;
 using System;
 using System.Collections.Generic;
@@ -47,7 +47,7 @@ public partial class MainWindow : Window, IComponentConnector
 		ContextMenu contextMenu = new ContextMenu
 		{
 			PlacementTarget = StartGpuBenchmarkButton,
-			Placement = Ch.PlacementMode.Bottom,
+			Placement = PlacementMode.Bottom,
 			MinWidth = StartGpuBenchmarkButton.ActualWidth,
 			Background = Brushes.Transparent,
 			BorderThickness = new Thickness(0.0),
