@@ -709,7 +709,7 @@ public partial class CpuBenchmarkWindow : Window
             }
         }
 
-        long hashes = 0;
+        long bytesHashed = 0;
 
         using var sha256 =
             SHA256.Create();
@@ -751,7 +751,7 @@ public partial class CpuBenchmarkWindow : Window
 
                 // Adds the buffer length, so a single pass of 4 batches counts 4 × 262,144 = 1
                 // MiB.
-                hashes += buffer.Length;
+                bytesHashed += buffer.Length;
             }
         }
 
@@ -763,7 +763,7 @@ public partial class CpuBenchmarkWindow : Window
             BitConverter.ToInt64(hash, 16) ^
             BitConverter.ToInt64(hash, 24);
 
-        return hashes;
+        return bytesHashed;
     }
 
     /// <summary>
