@@ -493,7 +493,7 @@ namespace CpuTool
                 {
                     double cpuTemp = 0;
                     double cpuMaxCoreTemp = 0;
-                    double cpuMaster = 0;
+                    double cpuTctlTemp = 0;
                     double cpuLoad = 0;
                     double cpuClock = 0;
                     double cpuPower = 0;
@@ -536,7 +536,7 @@ namespace CpuTool
                                 name.Contains("tctl") ||
                                 name.Contains("tdie"))
                             {
-                                cpuMaster = value;
+                                cpuTctlTemp = value;
                             }
                         }
 
@@ -583,9 +583,9 @@ namespace CpuTool
                     {
                         bestCpuTemp = cpuTemp;
                     }
-                    else if (cpuMaster > 1)
+                    else if (cpuTctlTemp > 1)
                     {
-                        bestCpuTemp = cpuMaster;
+                        bestCpuTemp = cpuTctlTemp;
                     }
                     else if (cpuMaxCoreTemp > 1)
                     {
