@@ -603,7 +603,6 @@ public partial class CpuBenchmarkWindow : Window
                             (int)0x9E3779B9) +
                          worker *
                          unchecked(
-                             (int)
                              747796405));
 
                     double value =
@@ -956,7 +955,7 @@ public partial class CpuBenchmarkWindow : Window
                     if (current < previous)
                         localSignature ^=
                             unchecked(
-                                (int)0x5A5A5A5A);
+                                0x5A5A5A5A);
 
                     localSignature +=
                         current;
@@ -1263,7 +1262,7 @@ public partial class CpuBenchmarkWindow : Window
                     {
                         signature ^=
                             unchecked(
-                                (int)0x5A5A5A5A);
+                                0x5A5A5A5A);
                     }
                     else if ((current & 7) == 0)
                     {
@@ -1484,7 +1483,7 @@ public partial class CpuBenchmarkWindow : Window
                         (uint)
                         (305441741 +
                          worker *
-                         unchecked((int)747796405));
+                         unchecked(747796405));
 
                     for (int i = 0;
                          i < arraySize;
@@ -1696,7 +1695,6 @@ public partial class CpuBenchmarkWindow : Window
                 var vecSeed =
                     new Vector<int>(
                         unchecked(
-                            (int)
                             1013904223));
 
                 int lanes =
