@@ -18,7 +18,7 @@ namespace CpuTool
             ResolutionComboBox.SelectedIndex = 1; // 1920x1080
             StressLevelComboBox.SelectedIndex = 1; // Medium
 
-            // The main window reference is stored but not used in the code shown.
+            // The main window reference is stored but not used.
             mainWindow = window;
             durationSeconds = selectedDurationSeconds;
 

@@ -68,7 +68,7 @@ public partial class GpuWakeWindow : Window
     public Func<double>? GetGpuLoad { get; set; }
 
     /// <summary>
-    /// No caller is shown. Both branches return the same four float3 literals, so the result does
+    /// Nothing calls this. Both branches return the same four float3 literals, so the result does
     /// not depend on whether the accent brush is green.
     /// </summary>
     private (string deep, string baseColor, string accent, string highlight) GetWakeThemeColors()
