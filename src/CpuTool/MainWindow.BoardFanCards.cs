@@ -247,7 +247,9 @@ namespace CpuTool
             // Auto is cleared first because its Unchecked handler re-enables the slider and input.
             // The two lines after it then disable them again for curve mode.
             ch.Curve.Checked += (s, e) => { ch.Auto.IsChecked = false; ch.Slider.IsEnabled = false; ch.ManualInput.IsEnabled = false; RenderBoardFanCurve(ch); ApplyBoardFanCurve(ch); UpdateBoardFanModeLabels(ch); };
-            ch.Curve.Unchecked += (s, e) => { ch.Slider.IsEnabled = true; ch.ManualInput.IsEnabled = true; UpdateBoardFanModeLabels(ch); };
+            // Leaving the curve for Manual applies the slider value; leaving it for Auto keeps the
+            // slider and input disabled.
+            ch.Curve.Unchecked += (s, e) => { ch.Slider.IsEnabled = !ch.Auto.IsChecked.GetValueOrDefault(); ch.ManualInput.IsEnabled = !ch.Auto.IsChecked.GetValueOrDefault(); UpdateBoardFanModeLabels(ch); if (!ch.Auto.IsChecked.GetValueOrDefault()) ApplyBoardFanManual(ch, (float)ch.Slider.Value); };
 
             return expander;
         }
