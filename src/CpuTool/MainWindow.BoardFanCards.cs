@@ -249,7 +249,7 @@ namespace CpuTool
             ch.Curve.Checked += (s, e) => { ch.Auto.IsChecked = false; ch.Slider.IsEnabled = false; ch.ManualInput.IsEnabled = false; RenderBoardFanCurve(ch); ApplyBoardFanCurve(ch); UpdateBoardFanModeLabels(ch); };
             // Leaving the curve for Manual applies the slider value; leaving it for Auto keeps the
             // slider and input disabled.
-            ch.Curve.Unchecked += (s, e) => { ch.Slider.IsEnabled = !ch.Auto.IsChecked.GetValueOrDefault(); ch.ManualInput.IsEnabled = !ch.Auto.IsChecked.GetValueOrDefault(); UpdateBoardFanModeLabels(ch); if (!ch.Auto.IsChecked.GetValueOrDefault()) ApplyBoardFanManual(ch, (float)ch.Slider.Value); };
+            ch.Curve.Unchecked += (s, e) => { var manual = !ch.Auto.IsChecked.GetValueOrDefault(); ch.Slider.IsEnabled = manual; ch.ManualInput.IsEnabled = manual; UpdateBoardFanModeLabels(ch); if (manual) ApplyBoardFanManual(ch, (float)ch.Slider.Value); };
 
             return expander;
         }
